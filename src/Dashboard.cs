@@ -756,7 +756,7 @@ internal sealed class Dashboard : Form
     /// Builds a read-only, full-row-select grid whose columns share the width by the given fill
     /// weights and cannot be sorted.
     /// </summary>
-    internal static DataGridView Grid(string[] headers, float[] weights)
+    internal static DataGridView Grid(string[] headers, params float[] weights)
     {
         DataGridView grid = new DataGridView { BackgroundColor = Canvas, BorderStyle = BorderStyle.None,
             ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false,

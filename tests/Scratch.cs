@@ -1,0 +1,22 @@
+/*
+ * Shared by the tests: they change process-wide state (environment variables, the history path,
+ * files under LocalApplicationData), so they run one at a time, each in a scratch folder of its own.
+ */
+using System;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PcMaintenance.Tests
+{
+    internal static class Scratch
+    {
+        internal static string NewFolder()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "pcm-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+    }
+}
