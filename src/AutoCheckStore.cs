@@ -1,39 +1,92 @@
-// Skeleton: filled by issue "Auto check and schedules".
+/*
+ * Keeps the Auto check settings and the last check's findings in two UTF-8 files under
+ * LocalApplicationData\PcMaintenance, beside settings.ini. The text forms come from
+ * AutoCheckSettings.Serialize/Parse and AutoCheckRules.Serialize/Parse. Loading never throws: a
+ * missing or unreadable settings file gives the defaults over the user's personal folders, and a
+ * missing, unreadable or damaged findings file gives null, which callers show as "no check yet".
+ * Saving writes a sibling .tmp file first and then swaps it into place, as SettingsStore does, and
+ * lets file-access errors reach the caller.
+ */
 using System;
 using System.Collections.Generic;
-using System.Threading;
+using System.IO;
+using System.Linq;
+
 namespace PcMaintenance
 {
     internal static class AutoCheckStore
     {
-        const string Issue = "Auto check and schedules";
-        internal static AutoCheckSettings LoadSettings() { throw new NotImplementedException(Issue); }
-        internal static void SaveSettings(AutoCheckSettings settings) { throw new NotImplementedException(Issue); }
-        internal static AutoCheckFindings LoadFindings() { throw new NotImplementedException(Issue); }
-        internal static void SaveFindings(AutoCheckFindings findings) { throw new NotImplementedException(Issue); }
-    }
+        private const string SettingsFile = "autocheck.ini";
+        private const string FindingsFile = "autocheck-findings.txt";
 
-    internal static class AutoCheckRunner
-    {
-        const string Issue = "Auto check and schedules";
-        internal static bool IsScannable(string path) { throw new NotImplementedException(Issue); }
-        internal static AutoCheckFindings Run(AutoCheckSettings settings, IProgress<string> progress, CancellationToken token) { throw new NotImplementedException(Issue); }
-        internal static List<DuplicateFile> Verify(AutoCheckFindings findings, CancellationToken token) { throw new NotImplementedException(Issue); }
-    }
+        internal static string Folder()
+        {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PcMaintenance");
+        }
 
-    internal static class AutoCheckScheduler
-    {
-        const string Issue = "Auto check and schedules";
-        internal sealed class Outcome { internal bool Ok; internal string Output; }
-        internal static Outcome Apply(AutoCheckSettings settings, string exePath) { throw new NotImplementedException(Issue); }
-        internal static Outcome ApplyAutoHeal(bool enabled, string interval, string exePath) { throw new NotImplementedException(Issue); }
-    }
+        internal static AutoCheckSettings LoadSettings()
+        {
+            try
+            {
+                string path = Path.Combine(Folder(), SettingsFile);
+                string text = File.Exists(path) ? File.ReadAllText(path) : null;
+                return text == null ? AutoCheckSettings.Defaults(PersonalFolders()) : AutoCheckSettings.Parse(text, PersonalFolders());
+            }
+            catch (Exception)
+            {
+                // The window's constructor calls this with no try around it.
+                return AutoCheckSettings.Defaults(PersonalFolders());
+            }
+        }
 
-    internal static class AutoCheckBackground
-    {
-        const string Issue = "Auto check and schedules";
-        internal static AutoCheckFindings Failed(Exception ex) { throw new NotImplementedException(Issue); }
-        internal static int RunScheduledCheck() { throw new NotImplementedException(Issue); }
-        internal static int RunAutoHeal() { throw new NotImplementedException(Issue); }
+        internal static void SaveSettings(AutoCheckSettings settings)
+        {
+            Write(SettingsFile, settings.Serialize());
+        }
+
+        /// <summary>Null means no check has run yet, or its record could not be read back.</summary>
+        internal static AutoCheckFindings LoadFindings()
+        {
+            try
+            {
+                string path = Path.Combine(Folder(), FindingsFile);
+                return File.Exists(path) ? AutoCheckRules.Parse(File.ReadAllText(path)) : null;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        internal static void SaveFindings(AutoCheckFindings findings)
+        {
+            Write(FindingsFile, AutoCheckRules.Serialize(findings));
+        }
+
+        /// <summary>
+        /// The folders a first check looks at: Documents, Pictures, Music, Videos, Desktop and
+        /// Downloads, where they exist.
+        /// </summary>
+        internal static List<string> PersonalFolders()
+        {
+            var folders = new List<string>();
+            foreach (var special in new[] { Environment.SpecialFolder.MyDocuments, Environment.SpecialFolder.MyPictures,
+                Environment.SpecialFolder.MyMusic, Environment.SpecialFolder.MyVideos, Environment.SpecialFolder.DesktopDirectory })
+                folders.Add(Environment.GetFolderPath(special));
+            string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            if (profile.Length > 0) folders.Add(Path.Combine(profile, "Downloads"));
+            return folders.Where(f => !string.IsNullOrEmpty(f) && Directory.Exists(f)).ToList();
+        }
+
+        private static void Write(string name, string text)
+        {
+            string folder = Folder();
+            Directory.CreateDirectory(folder);
+            string path = Path.Combine(folder, name);
+            string temp = path + ".tmp";
+            File.WriteAllText(temp, text);
+            if (File.Exists(path)) File.Replace(temp, path, null);
+            else File.Move(temp, path);
+        }
     }
 }
