@@ -773,6 +773,9 @@ internal sealed class Dashboard : Form
             SelectionBackColor = Color.FromArgb(43, 65, 87),
             SelectionForeColor = Ink
         };
+        // Cells take the grid's font once it is placed, as Windows does for a style without one;
+        // Mono's grid has no such fallback and cannot paint a cell without a font.
+        grid.HandleCreated += (sender, e) => grid.DefaultCellStyle.Font = grid.DefaultCellStyle.Font ?? grid.Font;
         // Header and row heights are scaled from the system DPI, not the form's.
         grid.RowTemplate.Height = Palette.ScaleForDpi(25, dpi);
         for (int i = 0; i < headers.Length; i++)

@@ -49,7 +49,7 @@ namespace PcMaintenance
                 }
                 // Timestamps are UTC with a literal Z suffix. The message goes through
                 // Privacy.Redact with the user name and profile before it is written.
-                var entry = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ")
+                var entry = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture)
                     + " " + level + " " + Privacy.Redact(message, userName, userProfile)
                     + Environment.NewLine;
                 File.AppendAllText(path, entry);
