@@ -65,6 +65,7 @@ namespace PcMaintenance
         internal static bool IsProtectedLocation(string path)
         {
             string clean = (path ?? "").Trim();
+            if (SafeCleanupRules.IsDriveRoot(clean)) return false;
             string root = Path.GetPathRoot(clean) ?? "";
             string rest = clean.Substring(root.Length).Trim('\\', '/');
             if (rest.Length == 0) return false;
