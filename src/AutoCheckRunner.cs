@@ -26,7 +26,7 @@ namespace PcMaintenance
     internal static class AutoCheckRunner
     {
         /// <summary>A check stops reading after this many files and reports the limit as a gap.</summary>
-        internal const int FileLimit = 1000000;
+        internal const int FileLimit = 500000;
         // The Safe cleanup window's shortest minimum age, and the age the Dashboard describes.
         private const int JunkAgeDays = 7;
         private const int ProgressMilliseconds = 250;

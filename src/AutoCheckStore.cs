@@ -19,7 +19,7 @@ namespace PcMaintenance
         private const string SettingsFile = "autocheck.ini";
         private const string FindingsFile = "autocheck-findings.txt";
 
-        internal static string Folder()
+        private static string Folder()
         {
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PcMaintenance");
         }
