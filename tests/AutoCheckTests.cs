@@ -1,9 +1,10 @@
 /*
  * Auto check: a check on a scratch tree, verifying saved duplicates, the schedule through the
  * schtasks stand-in, the headless --auto-check run of the built program, one --auto-heal pass,
- * then the rules those rest on (which folders may be checked, damaged saved files). The folder
- * that must be unreadable is made so for root by switching the calling thread's file-system user
- * (setfsuid), since chmod 000 alone does not stop root.
+ * then the rules those rest on (which folders may be checked, damaged saved files). chmod 000
+ * alone does not stop root, so while a folder must be unreadable the calling thread drops its
+ * capabilities to override file permissions (CAP_DAC_OVERRIDE, CAP_DAC_READ_SEARCH) and gets them
+ * back afterwards.
  */
 using System;
 using System.Collections.Generic;
@@ -20,7 +21,23 @@ namespace PcMaintenance.Tests
 {
     public class AutoCheckTests
     {
-        [DllImport("libc")] private static extern int setfsuid(int uid);
+        [StructLayout(LayoutKind.Sequential)] private struct CapHeader { public uint Version; public int Pid; }
+        [StructLayout(LayoutKind.Sequential)] private struct CapData { public uint Effective, Permitted, Inheritable; }
+        [DllImport("libc")] private static extern int capget(ref CapHeader header, [In, Out] CapData[] data);
+        [DllImport("libc")] private static extern int capset(ref CapHeader header, CapData[] data);
+
+        /// <summary>Runs body on this thread without root's right to read past file permissions.</summary>
+        private static void WithoutPermissionOverride(Action body)
+        {
+            var header = new CapHeader { Version = 0x20080522 };
+            var data = new CapData[2];
+            Assert.Equal(0, capget(ref header, data));
+            uint saved = data[0].Effective;
+            data[0].Effective &= ~6u;
+            Assert.Equal(0, capset(ref header, data));
+            try { body(); }
+            finally { data[0].Effective = saved; capset(ref header, data); }
+        }
 
         private sealed class Lines : IProgress<string>
         {
@@ -81,10 +98,8 @@ namespace PcMaintenance.Tests
             string missing = Path.Combine(Path.GetTempPath(), "pcm-missing-" + Guid.NewGuid().ToString("N"));
             var progress = new Lines();
 
-            AutoCheckFindings f;
-            setfsuid(65534);
-            try { f = AutoCheckRunner.Run(SettingsFor(true, tree, missing), progress, CancellationToken.None); }
-            finally { setfsuid(0); }
+            AutoCheckFindings f = null;
+            WithoutPermissionOverride(() => f = AutoCheckRunner.Run(SettingsFor(true, tree, missing), progress, CancellationToken.None));
 
             Assert.Equal(AutoCheckStatus.Partial, f.Status);
             Assert.Equal(new[] { photo, copy }, f.Duplicates.Select(d => d.Path).OrderBy(p => p, StringComparer.Ordinal).ToArray());
@@ -235,9 +250,9 @@ namespace PcMaintenance.Tests
                 string path = which == "scratch" ? scratch : which == "missing" ? Path.Combine(scratch, "gone")
                     : which == "link" ? Path.Combine(scratch, "link") : which == "unreadable" ? Path.Combine(scratch, "locked")
                     : which == "appdata" ? Path.Combine(data, "PcMaintenance") : which;
-                setfsuid(65534);
-                try { Assert.Equal(expected, AutoCheckRunner.IsScannable(path)); }
-                finally { setfsuid(0); }
+                bool scannable = false;
+                WithoutPermissionOverride(() => scannable = AutoCheckRunner.IsScannable(path));
+                Assert.Equal(expected, scannable);
             });
         }
 
