@@ -173,7 +173,11 @@ namespace PcMaintenance
             {
                 token.ThrowIfCancellationRequested();
                 var folder = pending.Pop();
-                if (!visited.Add(DiskAnalyzer.FolderKey(folder.FullName))) continue;
+                if (!visited.Add(DiskAnalyzer.FolderKey(folder.FullName)))
+                {
+                    findings.Skip(SkipReasons.Repeat, folder.FullName, true);
+                    continue;
+                }
                 FileSystemInfo[] children;
                 try { children = folder.GetFileSystemInfos(); }
                 catch (Exception ex)
