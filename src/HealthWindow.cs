@@ -170,7 +170,7 @@ namespace PcMaintenance
         /// Builds the advisor's input from several sources. A value that cannot be read is left at
         /// its default, so one missing reading does not stop the others.
         /// </summary>
-        private static HealthInput Collect()
+        internal static HealthInput Collect()
         {
             HealthInput input = new HealthInput();
             BoosterSnapshot perf = BoosterChecks.Performance();
