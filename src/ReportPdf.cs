@@ -224,33 +224,39 @@ namespace PcMaintenance
             }
             page.Append("BT\n");
             double x = Margin;
-            foreach (Piece piece in line)
+            for (int i = 0; i < line.Count; i++)
             {
+                Piece piece = line[i];
                 if (piece.Latin != null)
                 {
-                    page.Append("/F1 ").Append(Num(size)).Append(" Tf 1 0 0 1 ").Append(Num(x)).Append(' ').Append(Num(y))
-                        .Append(" Tm (").Append(LatinString(piece.Latin)).Append(") Tj\n");
-                }
-                else
-                {
-                    page.Append("/Span <</ActualText <FEFF").Append(Utf16Hex(string.Concat(piece.Glyphs.Select(g => g.Text))))
-                        .Append(">>> BDC\n/F2 ").Append(Num(size)).Append(" Tf\n");
-                    int pen = 0;
-                    foreach (ShapedGlyph glyph in piece.Glyphs)
+                    // Neighbouring Latin pieces are shown as one string.
+                    string latin = piece.Latin;
+                    while (i + 1 < line.Count && line[i + 1].Latin != null)
                     {
-                        // Offsets move the glyph from the pen position (dv taken as upward); only
-                        // the advance moves the pen.
-                        page.Append("1 0 0 1 ").Append(Num(x + (pen + glyph.OffsetX) * size / 1000)).Append(' ')
-                            .Append(Num(y + glyph.OffsetY * size / 1000)).Append(" Tm <").Append(glyph.Glyph.ToString("X4")).Append("> Tj\n");
-                        pen += glyph.Advance;
-                        widths[glyph.Glyph] = metrics.Width(glyph.Glyph);
-                        if (!string.IsNullOrEmpty(glyph.Text) && !unicode.ContainsKey(glyph.Glyph))
-                        {
-                            unicode[glyph.Glyph] = glyph.Text;
-                        }
+                        latin += line[++i].Latin;
                     }
-                    page.Append("EMC\n");
+                    page.Append("/F1 ").Append(Num(size)).Append(" Tf 1 0 0 1 ").Append(Num(x)).Append(' ').Append(Num(y))
+                        .Append(" Tm (").Append(LatinString(latin)).Append(") Tj\n");
+                    x += latin.Length * CourierAdvance * size / 1000;
+                    continue;
                 }
+                page.Append("/Span <</ActualText <FEFF").Append(Utf16Hex(string.Concat(piece.Glyphs.Select(g => g.Text))))
+                    .Append(">>> BDC\n/F2 ").Append(Num(size)).Append(" Tf\n");
+                int pen = 0;
+                foreach (ShapedGlyph glyph in piece.Glyphs)
+                {
+                    // Offsets move the glyph from the pen position (dv taken as upward); only
+                    // the advance moves the pen.
+                    page.Append("1 0 0 1 ").Append(Num(x + (pen + glyph.OffsetX) * size / 1000)).Append(' ')
+                        .Append(Num(y + glyph.OffsetY * size / 1000)).Append(" Tm <").Append(glyph.Glyph.ToString("X4")).Append("> Tj\n");
+                    pen += glyph.Advance;
+                    widths[glyph.Glyph] = metrics.Width(glyph.Glyph);
+                    if (!string.IsNullOrEmpty(glyph.Text) && !unicode.ContainsKey(glyph.Glyph))
+                    {
+                        unicode[glyph.Glyph] = glyph.Text;
+                    }
+                }
+                page.Append("EMC\n");
                 x += piece.Width * size / 1000;
             }
             page.Append("ET\n");

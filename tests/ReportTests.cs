@@ -66,7 +66,7 @@ namespace PcMaintenance.Tests
 
             string hindi = ReportExport.ToHtml("t", new KeyValuePair<string, IEnumerable<IEnumerable<string>>>[0], DateTime.UtcNow, "Hindi");
             Assert.Contains("<html lang=\"hi\">", hindi);
-            Assert.Contains("बनाया गया (Generated): ", hindi);
+            Assert.Contains("बनाया गया (Generated): ", System.Net.WebUtility.HtmlDecode(hindi));
         }
 
         [Fact]
@@ -82,7 +82,7 @@ namespace PcMaintenance.Tests
             Assert.DoesNotContain("/Type0", text);
             Assert.Contains("(Report \\227 \\(draft\\)) Tj", text);
             Assert.Contains("(Drive space) Tj", text);
-            Assert.Contains("(C:\\\\ | ) Tj", text);
+            Assert.Contains("(C:\\\\ | 12 GB) Tj", text);
             Assert.Contains("(row 119 | OK) Tj", text);
             Assert.Contains("/Count 2", text);
         }
@@ -97,7 +97,7 @@ namespace PcMaintenance.Tests
             byte[] pdf = ReportExport.ToPdf("Report", new[] { Section(heading, new[] { "ड्राइव", "C:" }) },
                 DateTime.UtcNow, shaper, font, "hi");
             string text = CheckXref(pdf);
-            Assert.Equal(new[] { "ड्राइव स्थान", "ड्राइव" }, shaper.Runs);
+            Assert.Equal(new[] { "बनाया गया", "ड्राइव स्थान", "ड्राइव" }, shaper.Runs);
             Assert.Contains("/Subtype /Type0 /BaseFont /NotoSansDevanagari /Encoding /Identity-H", text);
             Assert.Contains("/Subtype /CIDFontType2", text);
             Assert.Contains("/CIDToGIDMap /Identity", text);
