@@ -84,7 +84,7 @@ namespace PcMaintenance.Tests
             Assert.Contains("(Drive space) Tj", text);
             Assert.Contains("(C:\\\\ | 12 GB) Tj", text);
             Assert.Contains("(row 119 | OK) Tj", text);
-            Assert.Contains("/Count 2", text);
+            Assert.Contains("/Count 3", text);
         }
 
         [Fact]
