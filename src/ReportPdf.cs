@@ -302,7 +302,8 @@ namespace PcMaintenance
             }
             using (var output = new MemoryStream())
             {
-                // The header's second line is a comment of four bytes above 0x7F, marking the file as binary.
+                // The header's second line is a comment of four bytes above 0x7F, which marks the
+                // file as binary.
                 output.Write(new byte[] { 0x25, 0x50, 0x44, 0x46, 0x2D, 0x31, 0x2E, 0x34, 0x0A, 0x25, 0xE2, 0xE3, 0xCF, 0xD3, 0x0A }, 0, 15);
                 var offsets = new List<long>();
                 for (int i = 0; i < objects.Count; i++)
