@@ -92,7 +92,7 @@ namespace PcMaintenance
                         FormatBytes(free),
                         FormatBytes(total),
                         freePercent.ToString("0.0", CultureInfo.InvariantCulture) + "%",
-                        new string('█', filled) + new string('░', 10 - filled) + " " + usedPercent.ToString("0", CultureInfo.InvariantCulture) + "%" });
+                        new string('#', filled) + new string('-', 10 - filled) + " " + usedPercent.ToString("0", CultureInfo.InvariantCulture) + "%" });
                 }
                 catch (Exception ex) when (IsFileAccessFailure(ex)) { }
             }
