@@ -258,10 +258,12 @@ namespace PcMaintenance
             if (entry == null) return "";
             string publisher = string.IsNullOrWhiteSpace(entry.Publisher) ? "Unknown" : entry.Publisher.Trim();
             bool unknown = string.Equals(publisher, "Unknown", StringComparison.OrdinalIgnoreCase);
-            string caution = unknown ? " Its publisher is unknown: check what it is before you trust it." : "";
             if (!entry.Enabled)
-                return "\"" + entry.Name + "\" is disabled at sign-in. Enable it again if something stopped working." + caution;
-            return "\"" + entry.Name + "\" (" + publisher + ") starts at sign-in. Disable it if you don't need it right away; you can reverse this here." + caution;
+                return "\"" + entry.Name + "\" is disabled at sign-in. Enable it again if something stopped working." + (unknown ? " Its publisher is unknown." : "");
+            // The status label has one line, so the caution replaces the publisher's name.
+            if (unknown)
+                return "\"" + entry.Name + "\" starts at sign-in, but its publisher is unknown: check what it is before you trust it. You can disable it and reverse this here.";
+            return "\"" + entry.Name + "\" (" + publisher + ") starts at sign-in. Disable it if you don't need it right away; you can reverse this here.";
         }
     }
 }
