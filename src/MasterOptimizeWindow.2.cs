@@ -137,8 +137,9 @@ namespace PcMaintenance
                 // The flush counts as done only when the returned text contains "cleared",
                 // compared case-insensitively.
                 res.DnsFlushed = dns.IndexOf("cleared", StringComparison.OrdinalIgnoreCase) >= 0;
-                res.LatencyMs = MasterOptimizeRunner.QuickPingMs("1.1.1.1");
-                report("Network: " + dns + " Latency to 1.1.1.1: " + (res.LatencyMs >= 0 ? (res.LatencyMs + " ms") : "Offline/Timeout") + ".", "NET", res.LatencyMs >= 0 ? (res.LatencyMs.ToString() + " ms (DNS OK)") : "DNS Flushed");
+                string pingHost = OptimizationEngine.PingTarget("1.1.1.1");
+                res.LatencyMs = MasterOptimizeRunner.QuickPingMs(pingHost);
+                report("Network: " + dns + " Latency to " + pingHost + ": " + (res.LatencyMs >= 0 ? (res.LatencyMs + " ms") : "Offline/Timeout") + ".", "NET", res.LatencyMs >= 0 ? (res.LatencyMs.ToString() + " ms (DNS OK)") : "DNS Flushed");
             });
 
             Task t4 = Task.Run(delegate
