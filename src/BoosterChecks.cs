@@ -179,9 +179,10 @@ namespace PcMaintenance
             IPStatus last = IPStatus.Unknown;
             try
             {
-                using (Ping ping = new Ping())
+                // One Ping per send: Mono refuses a second SendPingAsync on the same instance.
+                for (int i = 0; i < count; i++)
                 {
-                    for (int i = 0; i < count; i++)
+                    using (Ping ping = new Ping())
                     {
                         PingReply reply = await ping.SendPingAsync(host, 1000);
                         last = reply.Status;

@@ -163,7 +163,7 @@ namespace PcMaintenance.Tests
         }
 
         [Fact]
-        public void InternetChecks_UseOnlyThePingHost()
+        public async System.Threading.Tasks.Task InternetChecks_UseOnlyThePingHost()
         {
             List<PingHostResult> pings = OptimizationEngine.PingKeyTargets();
             PingHostResult ping = Assert.Single(pings);
@@ -172,7 +172,7 @@ namespace PcMaintenance.Tests
             Assert.Equal(0, ping.LossPercent);
             Assert.StartsWith("Reply avg ", ping.Status);
 
-            BoosterSnapshot snapshot = BoosterChecks.Internet().GetAwaiter().GetResult();
+            BoosterSnapshot snapshot = await BoosterChecks.Internet();
             Dictionary<string, string[]> rows = snapshot.Rows.ToDictionary(r => r[0]);
             Assert.Equal("Not pinged", rows["Gateway ping"][1]);
             Assert.EndsWith(" ms", rows["Latency to 127.0.0.1"][1]);
