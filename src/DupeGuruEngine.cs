@@ -778,18 +778,26 @@ namespace PcMaintenance
         internal static bool DeleteItemSafely(DupeItem item, bool permanent)
         {
             if (item == null) return false;
-            if (item.IsCloudRclone)
-                // The Drive backend moves to its trash unless told otherwise.
-                return RunRclone("deletefile \"" + item.Path + "\"" + (permanent ? " --drive-use-trash=false" : ""), Timeout.Infinite, CancellationToken.None) != null;
-            if (!File.Exists(item.Path) && !Directory.Exists(item.Path)) return false;
-            if (permanent)
+            try
             {
-                if (Directory.Exists(item.Path)) Directory.Delete(item.Path, true);
-                else File.Delete(item.Path);
+                if (item.IsCloudRclone)
+                    // The Drive backend moves to its trash unless told otherwise.
+                    return RunRclone("deletefile \"" + item.Path + "\"" + (permanent ? " --drive-use-trash=false" : ""), Timeout.Infinite, CancellationToken.None) != null;
+                if (!File.Exists(item.Path) && !Directory.Exists(item.Path)) return false;
+                if (permanent)
+                {
+                    if (Directory.Exists(item.Path)) Directory.Delete(item.Path, true);
+                    else File.Delete(item.Path);
+                }
+                else if (!WindowsRecycle.Send(item.Path, IntPtr.Zero)) return false;
+                // Like CleanupScanner.Recycle, success is judged by the item being gone.
+                return !File.Exists(item.Path) && !Directory.Exists(item.Path);
             }
-            else if (!WindowsRecycle.Send(item.Path, IntPtr.Zero)) return false;
-            // Like CleanupScanner.Recycle, success is judged by the item being gone.
-            return !File.Exists(item.Path) && !Directory.Exists(item.Path);
+            catch (Exception ex)
+            {
+                if (!DiskAnalyzer.IsAccessFailure(ex) && !(ex is Win32Exception) && !(ex is COMException)) throw;
+                return false;
+            }
         }
 
         internal static bool ReplaceWithHardlink(DupeItem duplicate, DupeItem reference, out string error)

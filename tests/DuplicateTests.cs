@@ -78,9 +78,10 @@ namespace PcMaintenance.Tests
                 Assert.False(result.Items[1].IsReference);
                 Assert.Equal("0 B", result.Items[1].SizeDelta);
                 Assert.StartsWith("-2d", result.Items[1].TimeDelta);
-                Assert.Equal("4ee2b8c5b1b0ae3ea8bb5fa4fb0c3ee8".Length, result.Items[1].Hash.Length);
-                Assert.Equal(result.Items[0].Hash, result.Items[1].Hash);
-                Assert.Equal(result.Items[1].Hash.ToLowerInvariant(), result.Items[1].Hash);
+                string md5;
+                using (var hasher = System.Security.Cryptography.MD5.Create())
+                    md5 = BitConverter.ToString(hasher.ComputeHash(Encoding.UTF8.GetBytes("same words"))).Replace("-", "").ToLowerInvariant();
+                Assert.All(result.Items, i => Assert.Equal(md5, i.Hash));
                 Assert.Equal(4, result.FilesScanned);
                 Assert.Equal(".txt", result.Items[1].Extension);
                 Assert.Equal("1 groups · 1 duplicates · 10 B reclaimable", result.Summary);
