@@ -33,7 +33,6 @@ namespace PcMaintenance
         internal int Group;
         internal string Path;
         internal long Length;
-        internal string Hash;
     }
 
     internal static class DupeGuruEngine
@@ -463,7 +462,7 @@ namespace PcMaintenance
         // ---- Matching rules ----
 
         /// <summary>Lowercase, punctuation to spaces, copy markers such as "(2)", "- Copy" and "Copy of" removed.</summary>
-        internal static string NormalizeName(string name)
+        static string NormalizeName(string name)
         {
             string s = (name ?? "").ToLowerInvariant().Trim();
             s = Regex.Replace(s, @"^copy of\s+", "");
@@ -477,7 +476,7 @@ namespace PcMaintenance
         }
 
         /// <summary>100·(1 − Levenshtein / longer length); empty names never match.</summary>
-        internal static int NameScore(string a, string b)
+        static int NameScore(string a, string b)
         {
             if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b)) return 0;
             if (a == b) return 100;
@@ -495,7 +494,7 @@ namespace PcMaintenance
             return (max - prev[b.Length]) * 100 / max;
         }
 
-        internal static int PictureScore(ulong a, ulong b)
+        static int PictureScore(ulong a, ulong b)
         {
             ulong x = a ^ b;
             int bits = 0;
