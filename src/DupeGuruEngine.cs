@@ -272,7 +272,7 @@ namespace PcMaintenance
         static void MatchNames(List<Entry> files, int hardness, bool mixKind, HashSet<string> ignored, DupeScanResult result, Throttle throttle, CancellationToken token)
         {
             foreach (var f in files) f.Key = NormalizeName(System.IO.Path.GetFileNameWithoutExtension(f.Name));
-            MatchFuzzy(files, mixKind, ignored, result, throttle, token, (a, b) => NameScore(a.Key, b.Key), hardness);
+            MatchFuzzy(files, mixKind, ignored, result, throttle, token, (a, b) => NameScore(a.Key, b.Key, hardness), hardness);
         }
 
         static void MatchMusic(List<Entry> files, int hardness, bool mixKind, HashSet<string> ignored, DupeScanResult result, Throttle throttle, CancellationToken token)
@@ -296,7 +296,7 @@ namespace PcMaintenance
                 else f.Key = NormalizeName(System.IO.Path.GetFileNameWithoutExtension(f.Name));
                 throttle.Report("tags", () => string.Format(CultureInfo.InvariantCulture, "Reading tags {0:N0} / {1:N0}…", i + 1, songs.Count));
             }
-            MatchFuzzy(songs, mixKind, ignored, result, throttle, token, (a, b) => NameScore(a.Key, b.Key), hardness);
+            MatchFuzzy(songs, mixKind, ignored, result, throttle, token, (a, b) => NameScore(a.Key, b.Key, hardness), hardness);
         }
 
         static void MatchPictures(List<Entry> files, int hardness, bool mixKind, HashSet<string> ignored, DupeScanResult result, Throttle throttle, CancellationToken token)
@@ -475,12 +475,14 @@ namespace PcMaintenance
             return s.Trim();
         }
 
-        /// <summary>100·(1 − Levenshtein / longer length); empty names never match.</summary>
-        static int NameScore(string a, string b)
+        /// <summary>100·(1 − Levenshtein / longer length); empty names never match. Names whose
+        /// lengths alone keep them below the hardness score 0 without the comparison.</summary>
+        static int NameScore(string a, string b, int hardness)
         {
             if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b)) return 0;
             if (a == b) return 100;
             int max = Math.Max(a.Length, b.Length);
+            if (Math.Min(a.Length, b.Length) * 100 / max < hardness) return 0;
             var prev = new int[b.Length + 1];
             var cur = new int[b.Length + 1];
             for (int j = 0; j <= b.Length; j++) prev[j] = j;
