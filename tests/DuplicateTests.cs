@@ -309,6 +309,25 @@ namespace PcMaintenance.Tests
             finally { Environment.SetEnvironmentVariable("RCLONE_CONFIG", oldConfig); }
         }
 
+        [Fact]
+        public void DeleteItemSafelySendsALocalCopyToTheRecycleBin()
+        {
+            WithData(() =>
+            {
+                string root = Scratch.NewFolder(), data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+                Write(root, "keep.txt", "twin copy");
+                Write(root, "spare.txt", "twin copy", 1);
+                var items = Scan(root, DupeScanMode.StandardContents, 100).Items;
+                var copy = items.Single(i => !i.IsReference);
+                Assert.Equal("spare.txt", copy.Name);
+                Assert.True(DupeGuruEngine.DeleteItemSafely(copy, permanent: false));
+                Assert.False(File.Exists(copy.Path));
+                Assert.True(File.Exists(items[0].Path));
+                Assert.NotEmpty(Directory.GetFiles(data, "spare.txt", SearchOption.AllDirectories));
+                Assert.False(DupeGuruEngine.DeleteItemSafely(copy, permanent: false));
+            });
+        }
+
         // ---- Rules ----
 
         [Fact]
