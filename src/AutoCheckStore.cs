@@ -4,7 +4,7 @@
  * AutoCheckSettings.Serialize/Parse and AutoCheckRules.Serialize/Parse. Loading never throws: a
  * missing or unreadable settings file gives the defaults over the user's personal folders, and a
  * missing, unreadable or damaged findings file gives null, which callers show as "no check yet".
- * Saving writes a sibling .tmp file first and then swaps it into place, as SettingsStore does, and
+ * Saving goes through SettingsStore.WriteReplacing (a sibling .tmp file swapped into place) and
  * lets file-access errors reach the caller.
  */
 using System;
@@ -80,13 +80,7 @@ namespace PcMaintenance
 
         private static void Write(string name, string text)
         {
-            string folder = Folder();
-            Directory.CreateDirectory(folder);
-            string path = Path.Combine(folder, name);
-            string temp = path + ".tmp";
-            File.WriteAllText(temp, text);
-            if (File.Exists(path)) File.Replace(temp, path, null);
-            else File.Move(temp, path);
+            SettingsStore.WriteReplacing(Path.Combine(Folder(), name), text);
         }
     }
 }

@@ -892,13 +892,7 @@ namespace PcMaintenance
 
         static void SaveIgnored(IEnumerable<string> pairs)
         {
-            // As SettingsStore.Save: a sibling .tmp first, then swapped in.
-            string path = IgnorePath();
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            string temp = path + ".tmp";
-            File.WriteAllLines(temp, pairs.ToArray());
-            if (File.Exists(path)) File.Replace(temp, path, null);
-            else File.Move(temp, path);
+            SettingsStore.WriteReplacing(IgnorePath(), string.Concat(pairs.Select(pair => pair + Environment.NewLine)));
         }
 
         internal static void AddIgnoredPair(string referencePath, string duplicatePath)

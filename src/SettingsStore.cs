@@ -126,13 +126,18 @@ internal static class SettingsStore {
     }
 
     internal static void Save(string path, AppSettings settings) {
+        WriteReplacing(path, settings.Serialize());
+    }
+
+    /// <summary>Also saves the Auto check files and the duplicate ignore list.</summary>
+    internal static void WriteReplacing(string path, string text) {
         string directory = Path.GetDirectoryName(path);
         if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
         // The full text goes to a sibling .tmp file first, so a failed write leaves the existing
         // settings file as it was. File.Move is used only when no target exists, because Move
         // throws if the destination already exists.
         string temp = path + ".tmp";
-        File.WriteAllText(temp, settings.Serialize());
+        File.WriteAllText(temp, text);
         if (File.Exists(path)) File.Replace(temp, path, null);
         else File.Move(temp, path);
     }
