@@ -177,7 +177,7 @@ namespace PcMaintenance
         private PerformanceCounter response, queue;
         private string source;
         private string problem;
-        private bool disposed;
+        private bool sampled, disposed;
 
         internal string[] Sample()
         {
@@ -187,6 +187,8 @@ namespace PcMaintenance
             try
             {
                 float seconds = response.NextValue(), length = queue.NextValue();
+                // Averaged counters have nothing to average on their first reading.
+                if (!sampled) { sampled = true; return new[] { "Measuring", "Measuring", source }; }
                 return new[] {
                     (seconds * 1000).ToString("0.0", CultureInfo.InvariantCulture) + " ms",
                     length.ToString("0.00", CultureInfo.InvariantCulture),

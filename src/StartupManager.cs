@@ -78,9 +78,9 @@ namespace PcMaintenance
             } catch (Exception ex) when (ex is UnauthorizedAccessException || ex is SecurityException) {
                 return entry.Hive == RegistryHive.LocalMachine
                     ? "Entries for all users need administrator rights, which PC Maintenance does not request. Change it in Windows settings instead."
-                    : "Windows refused the change to \"" + entry.Name + "\": " + OneLine(ex.Message);
+                    : "Windows refused the change to \"" + entry.Name + "\": " + OptimizationEngine.OneLine(ex.Message);
             } catch (Exception ex) {
-                return "Could not change \"" + entry.Name + "\": " + OneLine(ex.Message);
+                return "Could not change \"" + entry.Name + "\": " + OptimizationEngine.OneLine(ex.Message);
             }
         }
 
@@ -155,11 +155,6 @@ namespace PcMaintenance
         private static bool IsReadFailure(Exception ex)
         {
             return ex is IOException || ex is UnauthorizedAccessException || ex is SecurityException;
-        }
-
-        private static string OneLine(string text)
-        {
-            return (text ?? "").Replace("\r", " ").Replace("\n", " ").Trim();
         }
     }
 
