@@ -43,9 +43,9 @@ namespace PcMaintenance
             BoosterSnapshot snapshot = new BoosterSnapshot();
             string cpu, response, queue, diskSource;
             SampleCpuAndDisk(out cpu, out response, out queue, out diskSource);
-            double memory = MemoryPercent();
+            double memory = Readings.MemoryPercent();
             snapshot.Rows.Add(new[] { "CPU", cpu, "Whole-machine processor use over one second." });
-            snapshot.Rows.Add(new[] { "Memory", Percent(memory), MemoryDetails() });
+            snapshot.Rows.Add(new[] { "Memory", Percent(memory), Readings.MemoryDetails() });
             snapshot.Rows.Add(new[] { "Disk response", response, diskSource });
             snapshot.Rows.Add(new[] { "Disk queue", queue, "Average requests waiting for disk 0." });
             string problem;
@@ -69,9 +69,9 @@ namespace PcMaintenance
             SampleCpuAndDisk(out cpu, out response, out queue, out diskSource);
             bool busy = ParseReading(cpu) >= HealthAdvisor.CpuAttentionPercent;
             snapshot.Rows.Add(new[] { "CPU", cpu, busy ? "High: check the top CPU user before changing anything." : "Normal." });
-            double memory = MemoryPercent();
+            double memory = Readings.MemoryPercent();
             bool full = memory >= HealthAdvisor.RamAttentionPercent;
-            snapshot.Rows.Add(new[] { "RAM", Percent(memory), MemoryDetails() + (full ? ". Boost RAM or close apps you do not need." : ".") });
+            snapshot.Rows.Add(new[] { "RAM", Percent(memory), Readings.MemoryDetails() + (full ? ". Boost RAM or close apps you do not need." : ".") });
             double free = SystemDriveFreePercent();
             bool low = free < HealthAdvisor.FreeSpaceAttentionPercent;
             snapshot.Rows.Add(new[] { "System drive free space", Percent(free), double.IsNaN(free) ? "Windows did not report the system drive." : low ? "Low: run Deep Clean or the disk analyzer." : "Enough free space." });
@@ -312,18 +312,6 @@ namespace PcMaintenance
             {
                 diskSource = "Readings failed: " + OptimizationEngine.OneLine(ex.Message);
             }
-        }
-
-        private static double MemoryPercent()
-        {
-            try { return Readings.MemoryPercent(); }
-            catch (Exception) { return double.NaN; }
-        }
-
-        private static string MemoryDetails()
-        {
-            try { return Readings.MemoryDetails(); }
-            catch (Exception ex) { return "Memory details unavailable: " + OptimizationEngine.OneLine(ex.Message); }
         }
 
         private static double SystemDriveFreePercent()
