@@ -24,19 +24,22 @@ namespace PcMaintenance.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             try
             {
-                using (Dashboard dashboard = new Dashboard())
+                Scratch.OnWindowThread(() =>
                 {
-                    dashboard.Show();
-                    Label memory = Field<Label>(dashboard, "memory");
-                    DataGridView drives = Field<DataGridView>(dashboard, "drives");
-                    DateTime until = DateTime.UtcNow.AddSeconds(20);
-                    while (DateTime.UtcNow < until && (drives.Rows.Count == 0 || !memory.Text.Contains(" GB (")))
-                        Application.DoEvents();
-                    Assert.Matches(@"^\d+\.\d of \d+\.\d GB \(\d+\.\d%\)$", memory.Text);
-                    Assert.Contains(DriveInfo.GetDrives().First(d => d.IsReady).Name, drives.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[0].Value));
-                    Assert.Contains(" logical processors", Field<Label>(dashboard, "systemLine").Text);
-                    Assert.StartsWith("Disk counters unavailable", Field<Label>(dashboard, "diskStatus").Text);
-                }
+                    using (Dashboard dashboard = new Dashboard())
+                    {
+                        dashboard.Show();
+                        Label memory = Field<Label>(dashboard, "memory");
+                        DataGridView drives = Field<DataGridView>(dashboard, "drives");
+                        DateTime until = DateTime.UtcNow.AddSeconds(20);
+                        while (DateTime.UtcNow < until && (drives.Rows.Count == 0 || !memory.Text.Contains(" GB (")))
+                            Application.DoEvents();
+                        Assert.Matches(@"^\d+\.\d of \d+\.\d GB \(\d+\.\d%\)$", memory.Text);
+                        Assert.Contains(DriveInfo.GetDrives().First(d => d.IsReady).Name, drives.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[0].Value));
+                        Assert.Contains(" logical processors", Field<Label>(dashboard, "systemLine").Text);
+                        Assert.StartsWith("Disk counters unavailable", Field<Label>(dashboard, "diskStatus").Text);
+                    }
+                });
             }
             finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldData); }
         }

@@ -135,39 +135,41 @@ namespace PcMaintenance.Tests
                     "2024-05-01T10:00:00Z OK Duplicate Finder (scan): 2 groups in " + user + "-photos",
                     "2024-05-02T10:00:00Z OK Disk analysis: 40 files, 1 MB",
                 });
-                using (var window = new ReportCenterWindow(language))
+                Scratch.OnWindowThread(() =>
                 {
-                    Dashboard.Translate(window, language);
-                    window.Show();
-                    var watch = Stopwatch.StartNew();
-                    while (window.Preview.Text.Length == 0 && watch.Elapsed.TotalSeconds < 60)
+                    using (var window = new ReportCenterWindow(language))
                     {
-                        Application.DoEvents();
-                        Thread.Sleep(20);
+                        Dashboard.Translate(window, language);
+                        window.Show();
+                        var watch = Stopwatch.StartNew();
+                        while (window.Preview.Text.Length == 0 && watch.Elapsed.TotalSeconds < 60)
+                        {
+                            Application.DoEvents();
+                            Thread.Sleep(20);
+                        }
+                        string preview = window.Preview.Text;
+                        int a = preview.IndexOf(first, StringComparison.Ordinal), b = preview.IndexOf(second, StringComparison.Ordinal);
+                        Assert.True(a > 0 && b > a && preview.IndexOf(last, StringComparison.Ordinal) > b, preview);
+                        foreach (string heading in new[] { "Health recommendations", "Storage analysis", "Duplicate scan results", "Maintenance history" })
+                        {
+                            Assert.Contains(Localization.ReportHeading(language, heading), preview);
+                        }
+                        Assert.Contains("Disk analysis: 40 files, 1 MB", preview);
+                        Assert.Contains("<user>-photos", preview);
+                        Assert.DoesNotContain(user + "-photos", preview);
+                        Assert.Contains("Not run in this session.", preview);
+                        string html = Path.Combine(folder, "r.html");
+                        Assert.Equal("Saved: " + html, window.Save("html", html));
+                        Assert.Contains("<user>-photos".Replace("<", "&lt;").Replace(">", "&gt;"), File.ReadAllText(html));
+                        Assert.Equal("Saved: " + Path.Combine(folder, "r.csv"), window.Save("csv", Path.Combine(folder, "r.csv")));
+                        // Under Mono the Hindi PDF stops at GDI/Uniscribe, and says so; English needs neither.
+                        string pdf = window.Save("pdf", Path.Combine(folder, "r.pdf"));
+                        if (language == "English")
+                            Assert.Equal("Saved: " + Path.Combine(folder, "r.pdf"), pdf);
+                        else
+                            Assert.True(pdf.StartsWith("Saved: ") || (pdf.StartsWith("PDF could not be created: ") && pdf.EndsWith(" Save as HTML instead.")), pdf);
                     }
-                    string preview = window.Preview.Text;
-                    int a = preview.IndexOf(first, StringComparison.Ordinal), b = preview.IndexOf(second, StringComparison.Ordinal);
-                    Assert.True(a > 0 && b > a && preview.IndexOf(last, StringComparison.Ordinal) > b, preview);
-                    foreach (string heading in new[] { "Health recommendations", "Storage analysis", "Duplicate scan results", "Maintenance history" })
-                    {
-                        Assert.Contains(Localization.ReportHeading(language, heading), preview);
-                    }
-                    Assert.Contains("Disk analysis: 40 files, 1 MB", preview);
-                    Assert.Contains("<user>-photos", preview);
-                    Assert.DoesNotContain(user + "-photos", preview);
-                    Assert.Contains("Not run in this session.", preview);
-
-                    string html = Path.Combine(folder, "r.html");
-                    Assert.Equal("Saved: " + html, window.Save("html", html));
-                    Assert.Contains("<user>-photos".Replace("<", "&lt;").Replace(">", "&gt;"), File.ReadAllText(html));
-                    Assert.Equal("Saved: " + Path.Combine(folder, "r.csv"), window.Save("csv", Path.Combine(folder, "r.csv")));
-                    // Under Mono the Hindi PDF stops at GDI/Uniscribe, and says so; English needs neither.
-                    string pdf = window.Save("pdf", Path.Combine(folder, "r.pdf"));
-                    if (language == "English")
-                        Assert.Equal("Saved: " + Path.Combine(folder, "r.pdf"), pdf);
-                    else
-                        Assert.True(pdf.StartsWith("Saved: ") || (pdf.StartsWith("PDF could not be created: ") && pdf.EndsWith(" Save as HTML instead.")), pdf);
-                }
+                });
             }
             finally
             {

@@ -1,9 +1,15 @@
 /*
  * Shared by the tests: they change process-wide state (environment variables, the history path,
  * files under LocalApplicationData), so they run one at a time, each in a scratch folder of its own.
+ * Windows are built and pumped on one thread: Mono posts every WinForms continuation to the thread
+ * that first made a control, so a window made on another test thread would never see its awaits
+ * finish.
  */
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Runtime.ExceptionServices;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -12,16 +18,36 @@ namespace PcMaintenance.Tests
 {
     internal static class Scratch
     {
-        // Earlier tests leave a few pool threads blocked in process and socket reads, and Mono adds
-        // pool threads slowly while the CPU is busy, so the windows' Task.Run work could wait for
-        // a long time on a loaded machine.
-        static Scratch() { System.Threading.ThreadPool.SetMinThreads(16, 16); }
+        private static readonly BlockingCollection<Action> windowWork = new BlockingCollection<Action>();
+
+        static Scratch()
+        {
+            Thread windowThread = new Thread(() => { foreach (Action work in windowWork.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+            windowThread.SetApartmentState(ApartmentState.STA);
+            windowThread.Start();
+        }
 
         internal static string NewFolder()
         {
             string path = Path.Combine(Path.GetTempPath(), "pcm-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(path);
             return path;
+        }
+
+        internal static void OnWindowThread(Action body)
+        {
+            ExceptionDispatchInfo failure = null;
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            {
+                windowWork.Add(() =>
+                {
+                    try { body(); }
+                    catch (Exception ex) { failure = ExceptionDispatchInfo.Capture(ex); }
+                    finally { done.Set(); }
+                });
+                done.Wait();
+            }
+            if (failure != null) failure.Throw();
         }
     }
 }
