@@ -194,8 +194,10 @@ namespace PcMaintenance
                                 // Another source's folder is walked under its own state (the
                                 // longest prefix wins); an Excluded one is not walked at all.
                                 string childKey = DiskAnalyzer.FolderKey(directory.FullName);
-                                if (ExcludedKeys.Contains(childKey)) MarkIncomplete(folder.FullName);
-                                else if (!SourceKeys.Contains(childKey)) pending.Push(directory);
+                                // Either way the folder no longer stands whole for Folders mode,
+                                // so a Reference folder inside it is never deleted with it.
+                                if (ExcludedKeys.Contains(childKey) || SourceKeys.Contains(childKey)) MarkIncomplete(folder.FullName);
+                                else pending.Push(directory);
                                 continue;
                             }
                             var file = (FileInfo)child;
@@ -543,13 +545,15 @@ namespace PcMaintenance
                     int pos = 0;
                     if ((head[5] & 0x40) != 0 && size >= 4)
                         pos = version == 4 ? Synchsafe(body, 0) : BigEndian(body, 0, 4) + 4;
+                    // A damaged extended header can point anywhere; then no frame is read.
+                    if (pos < 0 || pos > size) pos = size;
                     int idLength = version == 2 ? 3 : 4, headLength = version == 2 ? 6 : 10;
                     while (pos + headLength <= size && body[pos] != 0)
                     {
                         string id = Encoding.ASCII.GetString(body, pos, idLength);
                         int length = version == 2 ? BigEndian(body, pos + 3, 3) : version == 4 ? Synchsafe(body, pos + 4) : BigEndian(body, pos + 4, 4);
                         int start = pos + headLength;
-                        if (length <= 0 || start + length > size) break;
+                        if (length <= 0 || length > size - start) break;
                         if (id == "TPE1" || id == "TP1") artist = FrameText(body, start, length);
                         else if (id == "TIT2" || id == "TT2") title = FrameText(body, start, length);
                         pos = start + length;
@@ -693,10 +697,13 @@ namespace PcMaintenance
                 string folder = slash >= 0 ? path.Substring(0, slash) : prefix;
                 string md5;
                 DateTimeOffset modified;
+                // Cloud names may hold characters that Path.GetExtension refuses on Windows.
+                string name = e.Name ?? e.Path.Substring(e.Path.LastIndexOf('/') + 1);
+                int dot = name.LastIndexOf('.');
                 entries.Add(new Entry
                 {
-                    Path = path, Name = e.Name ?? e.Path.Substring(e.Path.LastIndexOf('/') + 1), Folder = folder,
-                    Extension = Path.GetExtension(e.Name ?? e.Path).ToLowerInvariant(), Size = e.Size,
+                    Path = path, Name = name, Folder = folder,
+                    Extension = dot >= 0 && dot < name.Length - 1 ? name.Substring(dot).ToLowerInvariant() : "", Size = e.Size,
                     ModifiedUtc = DateTimeOffset.TryParse(e.ModTime, CultureInfo.InvariantCulture, DateTimeStyles.None, out modified) ? modified.UtcDateTime : DateTime.MinValue,
                     Hash = e.Hashes != null && e.Hashes.TryGetValue("md5", out md5) && !string.IsNullOrEmpty(md5) ? md5.ToLowerInvariant() : null,
                     Locked = locked, Cloud = true
@@ -823,7 +830,8 @@ namespace PcMaintenance
                 }
                 var attributes = File.GetAttributes(duplicate.Path);
                 if ((attributes & FileAttributes.ReadOnly) != 0) File.SetAttributes(duplicate.Path, attributes & ~FileAttributes.ReadOnly);
-                File.Replace(temp, duplicate.Path, null);
+                try { File.Replace(temp, duplicate.Path, null); }
+                catch (Exception) { File.SetAttributes(duplicate.Path, attributes); throw; }
                 temp = null;
                 return true;
             }

@@ -125,6 +125,20 @@ namespace PcMaintenance.Tests
             });
         }
 
+        [Fact]
+        public void FoldersModeNeverOffersAFolderHoldingAReferenceSource()
+        {
+            WithData(() =>
+            {
+                string root = Scratch.NewFolder();
+                foreach (var name in new[] { "A", "B" }) Write(root, name + "/masters/x.txt", "x contents");
+                var result = DupeGuruEngine.Scan(Sources((root, FolderProtectionState.Normal), (Path.Combine(root, "A", "masters"), FolderProtectionState.Reference)),
+                    DupeScanMode.StandardFolders, 100, true, null, CancellationToken.None);
+                Assert.DoesNotContain(result.Items, i => i.Path == Path.Combine(root, "A"));
+                Assert.All(result.Items.Where(i => !i.IsLockedReference), i => Assert.Equal(Path.Combine(root, "B", "masters"), i.Path));
+            });
+        }
+
         static void Picture(string path, int width, int height, int[] bands)
         {
             using (var bitmap = new Bitmap(width, height))
