@@ -59,8 +59,9 @@ namespace PcMaintenance
 
         /// <summary>
         /// A folder whose first segment after the drive is a Windows-managed one (the Safe cleanup
-        /// rules' list, and the Users folder itself), or one inside the user's AppData. A whole
-        /// drive is not protected here, so "D:\" can be checked.
+        /// rules' list), or one inside the user's AppData. A whole drive is not protected here, so
+        /// "D:\" can be checked, and neither is the Users folder, which holds the profiles a drive
+        /// check walks through.
         /// </summary>
         internal static bool IsProtectedLocation(string path)
         {
@@ -69,7 +70,9 @@ namespace PcMaintenance
             string root = Path.GetPathRoot(clean) ?? "";
             string rest = clean.Substring(root.Length).Trim('\\', '/');
             if (rest.Length == 0) return false;
-            if (SafeCleanupRules.IsProtected(rest)) return true;
+            // Asked for a path one level down, the rules judge only the first folder, which leaves
+            // out their rule for the Users folder itself.
+            if (SafeCleanupRules.IsProtected(rest + "\\x")) return true;
             foreach (var appData in new[] { Environment.SpecialFolder.ApplicationData, Environment.SpecialFolder.LocalApplicationData })
             {
                 string folder = Environment.GetFolderPath(appData);

@@ -260,7 +260,7 @@ namespace PcMaintenance.Tests
         [InlineData(@"C:\Windows\Temp", true)]
         [InlineData(@"C:\Program Files (x86)\App", true)]
         [InlineData(@"C:\ProgramData", true)]
-        [InlineData(@"C:\Users", true)]
+        [InlineData(@"C:\Users", false)]
         [InlineData(@"C:\Users\me\Pictures", false)]
         [InlineData(@"D:\", false)]
         [InlineData(@"D:\Windows backup", false)]
