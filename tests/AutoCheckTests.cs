@@ -274,16 +274,18 @@ namespace PcMaintenance.Tests
         [InlineData(null, true)]
         [InlineData("", true)]
         [InlineData("NOT A FINDINGS FILE\r\nstatus=Complete\r\n", true)]
-        [InlineData("EVRIVIK-PC-MAINTENANCE-AUTO-CHECK 2\r\nscanned=2026-01-01T00:00:00.0000000Z\r\nstatus=Complete\r\ndup\t1\tx\th\t/a\r\n", true)]
-        [InlineData("EVRIVIK-PC-MAINTENANCE-AUTO-CHECK 2\r\nscanned=2026-01-01T00:00:00.0000000Z\r\nstatus=Partial\r\n", false)]
+        [InlineData("{header}\r\nscanned=2026-01-01T00:00:00.0000000Z\r\nstatus=Complete\r\ndup\t1\tx\th\t/a\r\n", true)]
+        [InlineData("{header}\r\nscanned=2026-01-01T00:00:00.0000000Z\r\nstatus=Partial\r\n", false)]
         [InlineData("folder", true)]
         public void LoadFindings_ReadsMissingOrDamagedFilesAsNoCheckYet(string content, bool none)
         {
             WithDataHome(data =>
             {
                 string path = Path.Combine(data, "PcMaintenance", "autocheck-findings.txt");
+                // The format's own first line, as AutoCheckRules writes it.
+                string header = AutoCheckRules.Serialize(new AutoCheckFindings()).Split('\r', '\n')[0];
                 if (content == "folder") Directory.CreateDirectory(path);
-                else if (content != null) Write(Path.GetDirectoryName(path), Path.GetFileName(path), content);
+                else if (content != null) Write(Path.GetDirectoryName(path), Path.GetFileName(path), content.Replace("{header}", header));
                 Assert.Equal(none, AutoCheckStore.LoadFindings() == null);
             });
         }
