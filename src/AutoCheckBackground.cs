@@ -63,7 +63,7 @@ namespace PcMaintenance
             AppSettings settings;
             try
             {
-                settings = SettingsStore.Load(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PcMaintenance", "settings.ini"));
+                settings = SettingsStore.Load(SettingsStore.DefaultPath());
             }
             catch (Exception ex)
             {

@@ -104,7 +104,7 @@ internal sealed class Dashboard : Form
         Text = "EVRIVIK AI Maintenance — PC Optimizer";
         // Settings are loaded before anything is built, because SetTheme must fill the static
         // colours that the controls created below copy at construction.
-        settingsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PcMaintenance", "settings.ini");
+        settingsPath = SettingsStore.DefaultPath();
         settings = SettingsStore.Load(settingsPath);
         SetTheme(settings.Theme);
         // Sizes come from design values scaled to the DPI read now; later DPI changes are handled

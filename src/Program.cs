@@ -4,7 +4,6 @@
  * check window on its own; anything else starts the main window with its tray icon and watchdog.
  */
 using System;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -23,7 +22,7 @@ namespace PcMaintenance
             Application.SetCompatibleTextRenderingDefault(false);
             if (Has(args, AutoCheckRules.ReviewArgument))
             {
-                string language = SettingsStore.Load(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PcMaintenance", "settings.ini")).Language;
+                string language = SettingsStore.Load(SettingsStore.DefaultPath()).Language;
                 using (AutoCheckWindow window = new AutoCheckWindow(language))
                 {
                     Dashboard.Translate(window, language);

@@ -125,6 +125,11 @@ internal static class SettingsStore {
         catch (UnauthorizedAccessException) { return AppSettings.Defaults(); }
     }
 
+    /// <summary>settings.ini in the program's folder under LocalApplicationData.</summary>
+    internal static string DefaultPath() {
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PcMaintenance", "settings.ini");
+    }
+
     internal static void Save(string path, AppSettings settings) {
         WriteReplacing(path, settings.Serialize());
     }
