@@ -192,14 +192,21 @@ namespace PcMaintenance
             }
             // The system drive is taken from the root of the system directory, for example "C:\"
             // for a system directory under C:.
-            string root = Path.GetPathRoot(Environment.SystemDirectory);
-            input.SystemDrive = root;
-            DriveInfo drive = new DriveInfo(root);
-            // A drive that is not ready, or reports zero size, gets no free-space value, which
-            // avoids a division by zero. Example: 50 GiB free of 200 GiB gives 25.0.
-            if (drive.IsReady && drive.TotalSize > 0)
+            try
             {
-                input.SystemDriveFreePercent = drive.AvailableFreeSpace * 100.0 / drive.TotalSize;
+                string root = Path.GetPathRoot(Environment.SystemDirectory);
+                DriveInfo drive = new DriveInfo(root);
+                input.SystemDrive = root;
+                // A drive that is not ready, or reports zero size, gets no free-space value, which
+                // avoids a division by zero. Example: 50 GiB free of 200 GiB gives 25.0.
+                if (drive.IsReady && drive.TotalSize > 0)
+                {
+                    input.SystemDriveFreePercent = drive.AvailableFreeSpace * 100.0 / drive.TotalSize;
+                }
+            }
+            catch (Exception)
+            {
+                // A system drive that cannot be read leaves both values at their defaults.
             }
             input.StartupItems = BoosterChecks.StartupEntryCount();
             return input;

@@ -162,11 +162,6 @@ namespace PcMaintenance.Tests
                 AutoCheckScheduler.Outcome again = AutoCheckScheduler.Apply(settings, "/opt/My App/PcMaintenance.exe");
                 Assert.True(again.Ok);
                 Assert.Equal("", again.Output);
-
-                Assert.True(AutoCheckScheduler.ApplyAutoHeal(true, "Every6Hours", "/opt/app.exe").Ok);
-                Assert.Contains("tr=\"/opt/app.exe\" --auto-heal\nsc=HOURLY\nmo=6\n", only());
-                Assert.True(AutoCheckScheduler.ApplyAutoHeal(false, "Every6Hours", "/opt/app.exe").Ok);
-                Assert.Empty(Directory.GetFiles(tasks));
             }
             finally { Environment.SetEnvironmentVariable("PC_MAINTENANCE_STUB_STATE", old); }
         }

@@ -44,6 +44,114 @@ namespace PcMaintenance.Tests
             finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldData); }
         }
 
+        private static void PumpUntil(Func<bool> done)
+        {
+            DateTime until = DateTime.UtcNow.AddSeconds(30);
+            while (DateTime.UtcNow < until && !done()) Application.DoEvents();
+        }
+
+        [Fact]
+        public void SystemHealthListsItsRowsWhenTheSystemDriveCannotBeRead()
+        {
+            Scratch.OnWindowThread(() =>
+            {
+                using (HealthWindow window = new HealthWindow())
+                {
+                    window.Show();
+                    Label status = Field<Label>(window, "status");
+                    PumpUntil(() => !status.Text.StartsWith("Measuring"));
+                    DataGridView grid = Field<DataGridView>(window, "grid");
+                    Assert.StartsWith("Checked ", status.Text);
+                    Assert.Equal(new[] { "CPU", "Memory", "Disk response", "Disk queue", "System drive free space", "Startup items", "Disk SMART" },
+                        grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[0].Value).ToArray());
+                    Assert.Equal("Unknown", grid.Rows[4].Cells[1].Value);
+                    Assert.NotEqual("Unknown", grid.Rows[1].Cells[1].Value);
+                }
+            });
+        }
+
+        [Fact]
+        public void DiskAnalyzerTotalsFoldersListsLargestFilesAndRefusesAMissingFolder()
+        {
+            string root = Scratch.NewFolder();
+            Directory.CreateDirectory(Path.Combine(root, "a", "sub"));
+            Directory.CreateDirectory(Path.Combine(root, "b"));
+            File.WriteAllBytes(Path.Combine(root, "a", "sub", "big.bin"), new byte[4000]);
+            File.WriteAllBytes(Path.Combine(root, "a", "mid.txt"), new byte[3000]);
+            File.WriteAllBytes(Path.Combine(root, "b", "small.jpg"), new byte[1000]);
+            File.WriteAllBytes(Path.Combine(root, "top.zip"), new byte[500]);
+            History.PathOverride = Path.Combine(root, "history.log");
+            try
+            {
+                Scratch.OnWindowThread(() =>
+                {
+                    using (DiskAnalyzerWindow window = new DiskAnalyzerWindow())
+                    {
+                        window.Show();
+                        Field<TextBox>(window, "pathBox").Text = root;
+                        Func<System.Threading.Tasks.Task> scan = () => (System.Threading.Tasks.Task)typeof(DiskAnalyzerWindow)
+                            .GetMethod("StartScanAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, null);
+                        System.Threading.Tasks.Task running = scan();
+                        PumpUntil(() => running.IsCompleted);
+                        Func<string, string[][]> rows = name => Field<DataGridView>(window, name).Rows.Cast<DataGridViewRow>()
+                            .Select(r => r.Cells.Cast<DataGridViewCell>().Select(c => (string)c.Value).ToArray()).ToArray();
+                        string[][] folders = rows("folders");
+                        Assert.Equal(new[] { Path.Combine(root, "a"), "6.8 KB", "82%", "2" }, folders[0]);
+                        Assert.Equal(new[] { Path.Combine(root, "b"), "1000 B", "12%", "1" }, folders[1]);
+                        Assert.Equal(new[] { "big.bin", "mid.txt", "small.jpg", "top.zip" }, rows("largest").Select(r => Path.GetFileName(r[0])).ToArray());
+                        Label status = Field<Label>(window, "status");
+                        Assert.StartsWith("4 files, 8.3 KB in ", status.Text);
+
+                        Field<TextBox>(window, "pathBox").Text = Path.Combine(root, "missing");
+                        Assert.True(scan().IsCompleted);
+                        Assert.Equal("Folder not found. Check the path and try again.", status.Text);
+                        Assert.Equal(2, rows("folders").Length);
+                    }
+                });
+            }
+            finally { History.PathOverride = null; }
+        }
+
+        [Fact]
+        public void SettingsSaveWritesTheFileAndSchedulesAutoHealThenRemovesItWithBothWatchdogsOff()
+        {
+            string folder = Scratch.NewFolder();
+            string path = Path.Combine(folder, "settings.ini"), tasks = Path.Combine(folder, "schtasks");
+            string old = Environment.GetEnvironmentVariable("PC_MAINTENANCE_STUB_STATE");
+            Environment.SetEnvironmentVariable("PC_MAINTENANCE_STUB_STATE", folder);
+            MethodInfo save = typeof(SettingsWindow).GetMethod("SaveClicked", BindingFlags.NonPublic | BindingFlags.Instance);
+            try
+            {
+                Scratch.OnWindowThread(() =>
+                {
+                    using (SettingsWindow window = new SettingsWindow(AppSettings.Defaults(), path))
+                    {
+                        Field<ComboBox>(window, "language").SelectedItem = "Hindi";
+                        Field<ComboBox>(window, "autoHealSchedule").SelectedIndex = 2;
+                        Field<CheckBox>(window, "autoHealDisk").Checked = false;
+                        save.Invoke(window, new object[] { null, EventArgs.Empty });
+                        Assert.Equal(DialogResult.OK, window.DialogResult);
+                    }
+                    AppSettings saved = SettingsStore.Load(path);
+                    Assert.Equal("Hindi", saved.Language);
+                    Assert.Equal("Daily", saved.AutoHealInterval);
+                    Assert.False(saved.AutoHealDiskEnabled);
+                    string task = File.ReadAllText(Directory.GetFiles(tasks).Single());
+                    Assert.Contains("name=" + AutoCheckRules.AutoHealTaskName + "\n", task);
+                    Assert.Contains(" --auto-heal\nsc=DAILY\n", task);
+
+                    using (SettingsWindow window = new SettingsWindow(saved, path))
+                    {
+                        Field<CheckBox>(window, "autoHealRam").Checked = false;
+                        save.Invoke(window, new object[] { null, EventArgs.Empty });
+                    }
+                    Assert.False(SettingsStore.Load(path).AutoHealRamEnabled);
+                    Assert.Empty(Directory.GetFiles(tasks));
+                });
+            }
+            finally { Environment.SetEnvironmentVariable("PC_MAINTENANCE_STUB_STATE", old); }
+        }
+
         [Fact]
         public void TempPreviewListsOldFilesAndSkipsNewOnes()
         {

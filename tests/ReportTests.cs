@@ -158,6 +158,7 @@ namespace PcMaintenance.Tests
                         Assert.Contains("<user>-photos", preview);
                         Assert.DoesNotContain(user + "-photos", preview);
                         Assert.Contains("Not run in this session.", preview);
+                        Assert.DoesNotContain("Could not be read", preview);
                         string html = Path.Combine(folder, "r.html");
                         Assert.Equal("Saved: " + html, window.Save("html", html));
                         Assert.Contains("<user>-photos".Replace("<", "&lt;").Replace(">", "&gt;"), File.ReadAllText(html));
