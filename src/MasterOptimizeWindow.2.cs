@@ -3,8 +3,9 @@
  * window's ExecuteAsync starts MasterOptimizeRunner.Run on a pool thread and passes it an
  * IProgress that brings each report back to the UI thread. There each report moves the bar,
  * appends to the log and fills one of four summary cards chosen by its card key. Run takes
- * baseline readings, scores them, starts the tasks, waits a bounded time, then rescores. It
- * returns a result object that the window uses to set the cards' final text.
+ * baseline readings, scores them, starts the tasks, waits for them (saying so when they take
+ * longer than a few seconds), then rescores. It returns a result object that the window uses to
+ * set the cards' final text.
  */
 using System;
 using System.Diagnostics;
@@ -139,7 +140,7 @@ namespace PcMaintenance
                 res.DnsFlushed = dns.IndexOf("cleared", StringComparison.OrdinalIgnoreCase) >= 0;
                 string pingHost = OptimizationEngine.PingTarget("1.1.1.1");
                 res.LatencyMs = MasterOptimizeRunner.QuickPingMs(pingHost);
-                report("Network: " + dns + " Latency to " + pingHost + ": " + (res.LatencyMs >= 0 ? (res.LatencyMs + " ms") : "Offline/Timeout") + ".", "NET", res.LatencyMs >= 0 ? (res.LatencyMs.ToString() + " ms (DNS OK)") : "DNS Flushed");
+                report("Network: " + dns + " Latency to " + pingHost + ": " + (res.LatencyMs >= 0 ? (res.LatencyMs + " ms") : "Offline/Timeout") + ".", "NET", res.LatencyMs >= 0 ? (res.LatencyMs.ToString() + (res.DnsFlushed ? " ms (DNS OK)" : " ms (DNS not flushed)")) : (res.DnsFlushed ? "DNS Flushed" : "DNS not flushed"));
             });
 
             Task t4 = Task.Run(delegate
@@ -152,9 +153,14 @@ namespace PcMaintenance
                 report("Performance & Health: " + r.Summary + " | SMART: " + res.SmartStatus, null, null);
             });
 
-            // Blocks until all four tasks finish or 5500 ms pass, whichever comes first; the
-            // after-readings below are taken either way.
-            Task.WhenAll(t1, t2, t3, t4).Wait(5500);
+            // Blocks until all four tasks finish. A task still running after 5500 ms is reported as
+            // such and waited for, so the after-readings, the summary and the history line below
+            // count every result and no task reports after the final one.
+            if (!Task.WhenAll(t1, t2, t3, t4).Wait(5500))
+            {
+                report("Some tasks take longer than usual; waiting for them to finish...", null, null);
+                Task.WhenAll(t1, t2, t3, t4).Wait();
+            }
             double endFree = SystemDriveFreeGiB();
             res.AfterRamPercent = Readings.MemoryPercent();
             // Taking the larger of the baseline and the new score means the reported health never
@@ -311,7 +317,7 @@ namespace PcMaintenance
                 // Dashboard cards are already updated via Progress; ensure final visuals are complete
                 ramCardVal.Text = Readings.FormatBytes(res.RamFreedBytes) + " (" + res.BeforeRamPercent.ToString("N0") + "%->" + res.AfterRamPercent.ToString("N0") + "%)";
                 diskCardVal.Text = Readings.FormatBytes(res.DiskFreedBytes) + " (" + res.JunkFilesRemoved.ToString("N0") + " files)";
-                netCardVal.Text = res.LatencyMs >= 0 ? (res.LatencyMs + " ms (DNS OK)") : "DNS Flushed";
+                netCardVal.Text = res.LatencyMs >= 0 ? (res.LatencyMs + (res.DnsFlushed ? " ms (DNS OK)" : " ms (DNS not flushed)")) : (res.DnsFlushed ? "DNS Flushed" : "DNS not flushed");
                 scoreCardVal.Text = res.ScoreBefore + " -> " + res.ScoreAfter + "/100";
                 statusLabel.Text = "Optimization complete in " + res.ElapsedSeconds.ToString("N1") + "s.";
             }

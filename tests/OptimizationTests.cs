@@ -70,6 +70,25 @@ namespace PcMaintenance.Tests
         }
 
         [Fact]
+        public void MasterOptimize_WaitsForATaskThatRunsPastItsTimedWait()
+        {
+            // Get-PhysicalDisk, the last step of the performance task, answers after 7 s, as a
+            // cold PowerShell can.
+            string slow = Directory.CreateDirectory(Path.Combine(scratch, "slow")).FullName;
+            File.WriteAllText(Path.Combine(slow, "powershell.exe"), "#!/bin/sh\nsleep 7\nPATH=\"${PATH#*:}\" exec powershell.exe \"$@\"\n");
+            using (var chmod = System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(slow, "powershell.exe"))) chmod.WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", slow + ":" + saved["PATH"]);
+            Reports<MasterOptimizeProgress> progress = new Reports<MasterOptimizeProgress>();
+
+            MasterOptimizeResult result = MasterOptimizeRunner.Run(progress, CancellationToken.None);
+
+            Assert.NotNull(result.SmartStatus);
+            Assert.Contains(result.Logs, l => l.Contains("Some tasks take longer than usual"));
+            Assert.Contains("Performance & Health: ", result.Logs[result.Logs.Count - 2]);
+            Assert.Equal("SCORE", progress.Items.Last().CardKey);
+        }
+
+        [Fact]
         public void DeepClean_RemovesOldJunkAndKeepsTheRest()
         {
             string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
