@@ -108,6 +108,10 @@ internal sealed class DuplicateWindow : Form
     /// operations and to block checkbox edits and closing.
     /// </summary>
     private bool busy;
+    /// <summary>
+    /// The bold font of reference rows, made on their first paint and shared by every cell after.
+    /// </summary>
+    private Font? boldFont;
 
     /// <summary>Opens directly on a set of pre-scanned duplicate groups.</summary>
     internal DuplicateWindow(List<DuplicateFile> preloaded, string note) : this()
@@ -671,7 +675,7 @@ internal sealed class DuplicateWindow : Form
         if (item.IsReference)
         {
             e.CellStyle.ForeColor = item.IsLockedReference ? Color.DeepSkyBlue : Dashboard.Accent;
-            e.CellStyle.Font = new Font(resultsGrid.Font, FontStyle.Bold);
+            e.CellStyle.Font = boldFont ??= new Font(resultsGrid.Font, FontStyle.Bold);
         }
     }
 
@@ -1026,13 +1030,14 @@ internal sealed class DuplicateWindow : Form
         recycleBtn.Enabled = moveBtn.Enabled = hardlinkBtn.Enabled = scanBtn.Enabled = false;
         statusLabel.Text = "Creating NTFS hardlinks...";
         int ok = 0, fail = 0; long saved = 0; string lastErr = "";
+        // The reference is looked up per target here on the UI thread, before the worker starts,
+        // so menu actions that change `allItems` meanwhile do not reach the worker. It may be null
+        // if the group has none; it is passed to the engine as is.
+        var links = targets.Select(item => (item, refItem: allItems.FirstOrDefault(x => x.GroupId == item.GroupId && x.IsReference))).ToList();
         await Task.Run(() =>
         {
-            foreach (var item in targets)
+            foreach (var (item, refItem) in links)
             {
-                // The reference is looked up per target, and may be null if the group has none; it
-                // is passed to the engine as is.
-                var refItem = allItems.FirstOrDefault(x => x.GroupId == item.GroupId && x.IsReference);
                 // Only the last error message is kept; it is appended to the final status text.
                 if (DupeGuruEngine.ReplaceWithHardlink(item, refItem, out var err))
                 { ok++; saved += item.Size; }
@@ -1077,8 +1082,13 @@ internal sealed class DuplicateWindow : Form
             // raw bytes here, while the HTML report shows formatted sizes.
             foreach (var row in allItems) sb.AppendFormat("{0},{1},\"{2}\",{3},\"{4}\",{5}\n", row.GroupId, (row.IsReference ? "Reference" : "Duplicate"), row.Path.Replace("\"", "\"\""), row.Size, row.SizeDelta, row.MatchPercent);
         }
-        // Writes UTF-8 with a byte-order mark; write errors are not caught here.
-        File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
-        statusLabel.Text = "Report exported to " + dlg.FileName;
+        // Writes UTF-8 with a byte-order mark; a failed write, such as a folder without write
+        // permission, goes to the status line.
+        try
+        {
+            File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+            statusLabel.Text = "Report exported to " + dlg.FileName;
+        }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { statusLabel.Text = ex.Message; }
     }
 }

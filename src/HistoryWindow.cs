@@ -177,10 +177,11 @@ namespace PcMaintenance
                                 new[] { new KeyValuePair<string, IEnumerable<IEnumerable<string>>>("History", data) },
                                 DateTime.UtcNow),
                             new UTF8Encoding(false));
-                    // Only an IOException is caught here, and its message goes to the status line.
+                    // A failed write, such as a folder without write permission, is caught here,
+                    // and its message goes to the status line.
                     status.Text = "Saved: " + dialog.FileName;
                 }
-                catch (IOException exc) { status.Text = exc.Message; }
+                catch (Exception exc) when (exc is IOException || exc is UnauthorizedAccessException) { status.Text = exc.Message; }
             }
         }
 
@@ -189,10 +190,10 @@ namespace PcMaintenance
             // Anything other than Yes leaves the history untouched.
             if (MessageBox.Show(this, "Delete all maintenance history records?", "Confirm clear", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             // History.Clear reports success as a bool, and the status line shows which message
-            // applies.
-            status.Text = History.Clear(path) ? "History cleared" : "History could not be cleared";
-            // Reloading runs LoadRows, which sets the status line to the record count.
+            // applies once LoadRows, which sets it to the record count, has reloaded the grid.
+            string cleared = History.Clear(path) ? "History cleared" : "History could not be cleared";
             LoadRows();
+            status.Text = cleared;
         }
     }
 }

@@ -393,6 +393,14 @@ namespace PcMaintenance
                 worker.Start();
                 outcome = await operation.Task;
             }
+            catch (Exception ex)
+            {
+                // A failure that Recycle does not count as a kept file ends the run here: it is
+                // shown and recorded instead of escaping the click handler.
+                status.Text = "Recycle stopped: " + ex.Message;
+                History.RecordCurrentUser("Safe cleanup (Recycle Bin)", "FAILED", ex.Message);
+                return;
+            }
             finally { SetBusy(false); }
             var moved = new HashSet<string>(outcome.Moved, StringComparer.OrdinalIgnoreCase);
             // Walks backwards so RemoveAt does not shift indices still to be visited, removing
