@@ -413,6 +413,10 @@ namespace PcMaintenance
                 }
             }
 
+            // Addresses go before the user name, whose replacement would otherwise break an
+            // address that starts with it and leave its domain in the text.
+            result = Email.Replace(result, "<email>");
+
             // A bare user name can still appear where the profile-root replacement
             // does not reach.
             if (!string.IsNullOrEmpty(userName) && userName.Length >= 2)
@@ -420,15 +424,16 @@ namespace PcMaintenance
                 // Escape makes characters such as dots in the name match literally. The length
                 // check above skips one-character names, which would otherwise replace that letter
                 // everywhere. Matching ignores case and is not limited to whole words, so every
-                // occurrence, even inside a longer word, becomes <user>.
+                // occurrence, even inside a longer word, becomes <user>. The placeholders put in
+                // above match first, exactly, and stay whole, so a name such as "User" leaves
+                // %USERPROFILE% as it is.
                 result = Regex.Replace(
                     result,
-                    Regex.Escape(userName),
-                    "<user>",
+                    "(?-i:%USERPROFILE%|<email>)|" + Regex.Escape(userName),
+                    m => m.Value == "%USERPROFILE%" || m.Value == "<email>" ? m.Value : "<user>",
                     RegexOptions.IgnoreCase);
             }
 
-            result = Email.Replace(result, "<email>");
             result = Ipv4.Replace(result, m => m.Groups["a"].Value + "." + m.Groups["b"].Value + ".x.x");
 
             return result;

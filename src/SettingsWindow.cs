@@ -85,9 +85,15 @@ internal sealed class SettingsWindow : Form {
         save.Click += SaveClicked;
         var cancel = new Button { Text = "Cancel", AutoSize = true, DialogResult = DialogResult.Cancel };
         var reset = new Button { Text = "Restore defaults", AutoSize = true };
-        // Only the controls change here; working and the settings file stay as they are until
-        // Save.
-        reset.Click += (sender, e) => { LoadControls(AppSettings.Defaults()); status.Text = "Defaults loaded. Press Save to apply them."; };
+        // The controls take the defaults, and so do the settings they do not show in working;
+        // the settings file stays as it is until Save.
+        reset.Click += (sender, e) => {
+            var defaults = AppSettings.Defaults();
+            LoadControls(defaults);
+            working.ScanExclusions = defaults.ScanExclusions; working.AutoHealRamThresholdPercent = defaults.AutoHealRamThresholdPercent;
+            working.UpdateCheckOnStartup = defaults.UpdateCheckOnStartup; working.ExternalAssistantEnabled = defaults.ExternalAssistantEnabled;
+            status.Text = "Defaults loaded. Press Save to apply them.";
+        };
         // In the RightToLeft flow, Save lands rightmost, then Cancel, then Restore defaults.
         buttons.Controls.Add(save); buttons.Controls.Add(cancel); buttons.Controls.Add(reset);
         grid.Controls.Add(buttons, 0, 9); grid.SetColumnSpan(buttons, 2);

@@ -314,11 +314,14 @@ namespace PcMaintenance {
                 if (token.IsCancellationRequested) {
                     throw new OperationCanceledException(token);
                 }
-                HttpWebResponse response = exception.Response as HttpWebResponse;
-                if (response != null) {
-                    // An HTTP error status is a Server failure. A WebException without a response,
-                    // such as a DNS or connection failure, is a Network failure.
-                    throw new UpdateException(UpdateCore.UpdateFailure.Server, "The update server answered " + (int)response.StatusCode + ".");
+                // The error response is disposed on the way out, so it does not hold a pooled
+                // connection to the server.
+                using (HttpWebResponse response = exception.Response as HttpWebResponse) {
+                    if (response != null) {
+                        // An HTTP error status is a Server failure. A WebException without a
+                        // response, such as a DNS or connection failure, is a Network failure.
+                        throw new UpdateException(UpdateCore.UpdateFailure.Server, "The update server answered " + (int)response.StatusCode + ".");
+                    }
                 }
                 throw new UpdateException(UpdateCore.UpdateFailure.Network, exception.Message);
             } catch (IOException exception) {
