@@ -164,7 +164,7 @@ namespace PcMaintenance
             DateTime utc;
             // AssumeUniversal together with AdjustToUniversal returns the stamp as a UTC value
             // without shifting it to local time.
-            if (!DateTime.TryParseExact(parts[0], Stamp, (IFormatProvider)System.Globalization.CultureInfo.InvariantCulture,
+            if (!DateTime.TryParseExact(parts[0], Stamp, CultureInfo.InvariantCulture,
                                         DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out utc))
             {
                 return false;
@@ -217,7 +217,7 @@ namespace PcMaintenance
             {
                 rows.Add(new[]
                 {
-                    entry.Utc.ToString("yyyy-MM-dd HH:mm:ss", (IFormatProvider)System.Globalization.CultureInfo.InvariantCulture),
+                    entry.Utc.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
                     entry.Outcome,
                     Privacy.Redact(entry.Message, userName, userProfile)
                 });
