@@ -252,7 +252,7 @@ internal sealed class Dashboard : Form
         sampleTime = LabelFor("", 9, Muted, 0, 0);
         // Fixed-size, docked and ellipsized so long status or error text is cut off instead of
         // pushing the language and theme buttons aside.
-        foreach (Label trustLine in new[] { diskStatus, sampleTime }) { trustLine.AutoSize = false; trustLine.Dock = DockStyle.Fill; trustLine.AutoEllipsis = true; }
+        foreach (Label statusLabel in new[] { diskStatus, sampleTime }) { statusLabel.AutoSize = false; statusLabel.Dock = DockStyle.Fill; statusLabel.AutoEllipsis = true; }
         sampleTime.TextAlign = ContentAlignment.TopRight;
         status.Controls.Add(diskStatus, 0, 0);
         status.Controls.Add(sampleTime, 1, 0);

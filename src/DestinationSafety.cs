@@ -31,13 +31,13 @@ namespace PcMaintenance {
     /// </summary>
     [DllImport("shell32.dll", CharSet=CharSet.Unicode, PreserveSig=false)] private static extern void SHCreateItemFromParsingName(string path,IntPtr context,ref Guid iid,out IntPtr item);
     internal static bool Send(string path, IntPtr owner) {
-      Guid op=new Guid("3AD05575-8857-4850-9277-11B85BDB8E09"), item=new Guid("43826D1E-E718-42EE-BC55-A1E261C37BFE");
+      Guid fileOperationClsid=new Guid("3AD05575-8857-4850-9277-11B85BDB8E09"), shellItemIid=new Guid("43826D1E-E718-42EE-BC55-A1E261C37BFE");
       // The object created from this class id is cast to IFileOperation and used through that
       // interface.
-      IFileOperation operation=(IFileOperation)Activator.CreateInstance(Type.GetTypeFromCLSID(op));
+      IFileOperation operation=(IFileOperation)Activator.CreateInstance(Type.GetTypeFromCLSID(fileOperationClsid));
       IntPtr shellItem=IntPtr.Zero;
       // The owner handle parents any shell dialog that appears during the operation.
-      try { SHCreateItemFromParsingName(path,IntPtr.Zero,ref item,out shellItem); operation.SetOwnerWindow(owner);
+      try { SHCreateItemFromParsingName(path,IntPtr.Zero,ref shellItemIid,out shellItem); operation.SetOwnerWindow(owner);
         operation.SetOperationFlags(0x20000000 | 0x00080000 | 0x00004000);
         // DeleteItem only queues the item, and PerformOperations carries it out. Cancelling or
         // aborting makes Send return false, while shell failures surface as exceptions after the

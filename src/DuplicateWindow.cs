@@ -190,12 +190,12 @@ internal sealed class DuplicateWindow : Form
         Controls.Add(root);
 
         // Header
-        var prefHeader = new Panel { Dock = DockStyle.Fill };
-        prefHeader.Controls.Add(Dashboard.LabelFor("Duplicate files", 18, Dashboard.Ink, 0, 0));
+        var header = new Panel { Dock = DockStyle.Fill };
+        header.Controls.Add(Dashboard.LabelFor("Duplicate files", 18, Dashboard.Ink, 0, 0));
         var subLabel = Dashboard.LabelFor("dupeGuru Pro Mode: 3-state folders, Hash/Fuzzy/Picture/Music matching, Local + Google Drive.", 9, Dashboard.Muted, 2, 32);
         subLabel.AutoSize = false; subLabel.Size = new Size(Palette.ScaleForDpi(900, dpi), Palette.ScaleForDpi(20, dpi)); subLabel.AutoEllipsis = true;
-        prefHeader.Controls.Add(subLabel);
-        root.Controls.Add(prefHeader, 0, 0);
+        header.Controls.Add(subLabel);
+        root.Controls.Add(header, 0, 0);
 
         // Main Toolbar
         var toolbar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, AutoScroll = false, BackColor = Dashboard.Canvas };
@@ -389,14 +389,14 @@ internal sealed class DuplicateWindow : Form
                 // is repeated in `ApplyBtnColors` so both pick matching colors.
                 bool dark = Dashboard.Canvas.R < 100;
                 Color bg = dark ? ColorTranslator.FromHtml("#152842") : ColorTranslator.FromHtml("#F1F5F9");
-                Color text = dark ? ColorTranslator.FromHtml("#94A3B8") : ColorTranslator.FromHtml("#64748B");
+                Color textColor = dark ? ColorTranslator.FromHtml("#94A3B8") : ColorTranslator.FromHtml("#64748B");
                 Color border = dark ? ColorTranslator.FromHtml("#334155") : ColorTranslator.FromHtml("#CBD5E1");
 
-                using var bg2 = new SolidBrush(bg);
-                e.Graphics.FillRectangle(bg2, b.ClientRectangle);
+                using var bgBrush = new SolidBrush(bg);
+                e.Graphics.FillRectangle(bgBrush, b.ClientRectangle);
                 using var p = new Pen(border);
                 e.Graphics.DrawRectangle(p, 0, 0, b.Width - 1, b.Height - 1);
-                TextRenderer.DrawText(e.Graphics, b.Text, b.Font, b.ClientRectangle, text,
+                TextRenderer.DrawText(e.Graphics, b.Text, b.Font, b.ClientRectangle, textColor,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
         };
@@ -758,12 +758,12 @@ internal sealed class DuplicateWindow : Form
         // Reclaimable space is the total size of all non-reference rows, whether marked or not;
         // for example a reference plus two 4 MB copies gives 8 MB.
         var dups = allItems.Where(x => !x.IsReference).ToList();
-        var groups = allItems.Select(x => x.GroupId).Distinct().Count();
-        var reclaim = dups.Sum(x => x.Size);
+        var groupCount = allItems.Select(x => x.GroupId).Distinct().Count();
+        var reclaimableBytes = dups.Sum(x => x.Size);
         var selectedItems = allItems.Where(x => x.Checked).ToList();
-        var selected = selectedItems.Sum(x => x.Size);
-        summaryLabel.Text = $"{groups:N0} groups · {dups.Count:N0} dupes · " +
-            $"{Readings.FormatBytes(reclaim)} reclaimable · {selectedItems.Count:N0} selected ({Readings.FormatBytes(selected)})";
+        var selectedBytes = selectedItems.Sum(x => x.Size);
+        summaryLabel.Text = $"{groupCount:N0} groups · {dups.Count:N0} dupes · " +
+            $"{Readings.FormatBytes(reclaimableBytes)} reclaimable · {selectedItems.Count:N0} selected ({Readings.FormatBytes(selectedBytes)})";
         // Called after every result or mark change, so this line is the usual place where the
         // action buttons get enabled.
         recycleBtn.Enabled = moveBtn.Enabled = hardlinkBtn.Enabled = !busy && selectedItems.Count > 0;
@@ -782,11 +782,11 @@ internal sealed class DuplicateWindow : Form
         // The reference is looked up in `allItems` because Dupes Only may hide it from the grid;
         // if the group has none, or the row is itself the reference, both sides show the same
         // item.
-        var grp = allItems.Where(x => x.GroupId == sel.GroupId && x.IsReference).FirstOrDefault() ?? sel;
+        var refItem = allItems.Where(x => x.GroupId == sel.GroupId && x.IsReference).FirstOrDefault() ?? sel;
         selPreviewLabel.Text = $"SELECTED: {sel.Name}\n{Readings.FormatBytes(sel.Size)} | {sel.ExtraInfo ?? ""}\n{sel.Path}";
-        refPreviewLabel.Text = $"REFERENCE: {grp.Name}\n{Readings.FormatBytes(grp.Size)} | {grp.ExtraInfo ?? ""}\n{grp.Path}";
+        refPreviewLabel.Text = $"REFERENCE: {refItem.Name}\n{Readings.FormatBytes(refItem.Size)} | {refItem.ExtraInfo ?? ""}\n{refItem.Path}";
         LoadThumb(selThumb, sel);
-        LoadThumb(refThumb, grp);
+        LoadThumb(refThumb, refItem);
     }
 
     /// <summary>
@@ -934,12 +934,12 @@ internal sealed class DuplicateWindow : Form
         int idx = resultsGrid.SelectedRows[0].Index;
         if (idx < 0 || idx >= visibleItems.Count) return;
         var sel = visibleItems[idx];
-        var grp = allItems.FirstOrDefault(x => x.GroupId == sel.GroupId && x.IsReference);
+        var refItem = allItems.FirstOrDefault(x => x.GroupId == sel.GroupId && x.IsReference);
         // A pair needs both a reference and a different duplicate, so reference rows and groups
         // without a reference are rejected with a hint.
-        if (grp == null || sel == grp) { statusLabel.Text = "Select a duplicate row (not Reference) to ignore the pair."; return; }
+        if (refItem == null || sel == refItem) { statusLabel.Text = "Select a duplicate row (not Reference) to ignore the pair."; return; }
 
-        DupeGuruEngine.AddIgnoredPair(grp.Path, sel.Path);
+        DupeGuruEngine.AddIgnoredPair(refItem.Path, sel.Path);
         allItems.Remove(sel);
         // A group left with fewer than two rows no longer holds duplicates and is removed; for
         // example a pair of two loses its remaining reference as well.
@@ -961,13 +961,13 @@ internal sealed class DuplicateWindow : Form
         var sel = visibleItems[idx];
         // Falls back to the selected item when the group has no reference, so `{ref}` then names
         // the selected file too.
-        var grp = allItems.FirstOrDefault(x => x.GroupId == sel.GroupId && x.IsReference) ?? sel;
+        var refItem = allItems.FirstOrDefault(x => x.GroupId == sel.GroupId && x.IsReference) ?? sel;
 
-        var cmd = PromptCustomCommand(sel.Path, grp.Path);
+        var cmd = PromptCustomCommand(sel.Path, refItem.Path);
         if (string.IsNullOrWhiteSpace(cmd)) return;
         // A single regex pass substitutes both placeholders at once, so placeholder text inside an
         // inserted path is never expanded again.
-        var resolved = Regex.Replace(cmd, @"\{file\}|\{ref\}", m => QuotePowerShellLiteral(m.Value == "{file}" ? sel.Path : grp.Path));
+        var resolved = Regex.Replace(cmd, @"\{file\}|\{ref\}", m => QuotePowerShellLiteral(m.Value == "{file}" ? sel.Path : refItem.Path));
         // The command goes through `-Command` inside double quotes, so embedded double quotes are
         // backslash-escaped; the paths themselves are already single-quoted literals.
         var output = OptimizationEngine.RunCommand("powershell.exe", "-NoProfile -Command \"" + resolved.Replace("\"", "\\\"") + "\"", 15000);
