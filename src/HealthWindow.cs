@@ -18,7 +18,7 @@ namespace PcMaintenance
     {
         private readonly DataGridView grid;
         private readonly Button run;
-        private readonly Button sfcCheck;
+        private readonly Button dismCheck;
         private readonly Label status;
         /// <summary>
         /// Shared by RunAsync and RunDismAsync. It is set on entry and cleared in their finally
@@ -52,9 +52,9 @@ namespace PcMaintenance
                 AutoSize = true
             };
             run = new Button { Text = "Run health check", AutoSize = true };
-            sfcCheck = new Button { Text = "Check System Files (DISM)", AutoSize = true };
+            dismCheck = new Button { Text = "Check System Files (DISM)", AutoSize = true };
             run.Click += async delegate { await RunAsync(); };
-            sfcCheck.Click += async (sender, e) => await RunDismAsync();
+            dismCheck.Click += async (sender, e) => await RunDismAsync();
             status = new Label
             {
                 Text = "Measures CPU, RAM, disk, free space and startup entries. Read-only: nothing is changed.",
@@ -77,7 +77,7 @@ namespace PcMaintenance
             root.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             var toolbar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
             toolbar.Controls.Add(run);
-            toolbar.Controls.Add(sfcCheck);
+            toolbar.Controls.Add(dismCheck);
             root.Controls.Add(title, 0, 0);
             root.Controls.Add(toolbar, 0, 1);
             root.Controls.Add(status, 0, 2);
@@ -147,7 +147,7 @@ namespace PcMaintenance
                 if (!IsDisposed)
                 {
                     run.Enabled = true;
-                    sfcCheck.Enabled = true;
+                    dismCheck.Enabled = true;
                 }
             }
         }
@@ -224,7 +224,7 @@ namespace PcMaintenance
             }
             running = true;
             run.Enabled = false;
-            sfcCheck.Enabled = false;
+            dismCheck.Enabled = false;
             status.Text = "Running DISM /CheckHealth (non-destructive Windows component store check)...";
             try
             {
@@ -274,7 +274,7 @@ namespace PcMaintenance
                 if (!IsDisposed)
                 {
                     run.Enabled = true;
-                    sfcCheck.Enabled = true;
+                    dismCheck.Enabled = true;
                 }
             }
         }

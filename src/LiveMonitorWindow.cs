@@ -219,7 +219,7 @@ namespace PcMaintenance
         /// directly.
         /// </summary>
         private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
-        private readonly List<ResourceSample> window = new List<ResourceSample>();
+        private readonly List<ResourceSample> history = new List<ResourceSample>();
         /// <summary>
         /// Same order as the combo box items, so SelectedIndex indexes straight into this array.
         /// </summary>
@@ -449,10 +449,10 @@ namespace PcMaintenance
         private void Apply(LiveSnapshot snap)
         {
             // History grows only when a reading is applied, never while paused or after a failure.
-            window.Add(snap.Sample);
-            if (window.Count > HistoryCapacity)
+            history.Add(snap.Sample);
+            if (history.Count > HistoryCapacity)
             {
-                window.RemoveAt(0);
+                history.RemoveAt(0);
             }
 
             // Raw values go to the graphs, NaN included.
@@ -478,7 +478,7 @@ namespace PcMaintenance
 
             findingGrid.Rows.Clear();
             // Advice is worked out from the whole history plus this reading's top processes.
-            foreach (HealthFinding finding in ResourceRules.Recommend(window, snap.Top))
+            foreach (HealthFinding finding in ResourceRules.Recommend(history, snap.Top))
             {
                 findingGrid.Rows.Add(finding.Area, finding.Level, finding.Evidence, finding.Advice);
             }

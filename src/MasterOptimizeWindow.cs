@@ -109,7 +109,7 @@ namespace PcMaintenance
             res.ScoreBefore = ComputeHealthScore(res.BeforeRamPercent, startFree, 30L);
             report("Starting parallel Master Optimize (Baseline RAM " + res.BeforeRamPercent.ToString("N1") + "%, C:\\ Free " + startFree.ToString("N1") + " GiB, Health " + res.ScoreBefore + "/100)...", null, null);
 
-            Task t1 = Task.Run(delegate
+            Task ramTask = Task.Run(delegate
             {
                 // Cancellation is checked only before each task starts its work; a task that is
                 // already running finishes its call.
@@ -122,7 +122,7 @@ namespace PcMaintenance
                 report("RAM Boost: " + r.Note, "RAM", Readings.FormatBytes(res.RamFreedBytes) + " (" + res.BeforeRamPercent.ToString("N0") + "%->" + res.AfterRamPercent.ToString("N0") + "%)");
             });
 
-            Task t2 = Task.Run(delegate
+            Task diskTask = Task.Run(delegate
             {
                 if (ct.IsCancellationRequested) return;
                 DeepCleanResult r = OptimizationEngine.ExecuteDeepClean(true, null);
@@ -131,7 +131,7 @@ namespace PcMaintenance
                 report("Disk Cleanup: Removed " + r.TotalFilesRemoved.ToString("N0") + " junk files, recovered " + Readings.FormatBytes(r.TotalBytesFreed) + (r.RecycleBinEmptied ? " (Recycle Bin emptied)" : "") + ".", "DISK", Readings.FormatBytes(res.DiskFreedBytes) + " (" + res.JunkFilesRemoved.ToString("N0") + " files)");
             });
 
-            Task t3 = Task.Run(delegate
+            Task networkTask = Task.Run(delegate
             {
                 if (ct.IsCancellationRequested) return;
                 string dns = BoosterChecks.FlushDns();
@@ -143,7 +143,7 @@ namespace PcMaintenance
                 report("Network: " + dns + " Latency to " + pingHost + ": " + (res.LatencyMs >= 0 ? (res.LatencyMs + " ms") : "Offline/Timeout") + ".", "NET", res.LatencyMs >= 0 ? (res.LatencyMs.ToString() + (res.DnsFlushed ? " ms (DNS OK)" : " ms (DNS not flushed)")) : (res.DnsFlushed ? "DNS Flushed" : "DNS not flushed"));
             });
 
-            Task t4 = Task.Run(delegate
+            Task performanceTask = Task.Run(delegate
             {
                 if (ct.IsCancellationRequested) return;
                 PerfBoostResult r = OptimizationEngine.BoostPerformance();
@@ -156,10 +156,10 @@ namespace PcMaintenance
             // Blocks until all four tasks finish. A task still running after 5500 ms is reported as
             // such and waited for, so the after-readings, the summary and the history line below
             // count every result and no task reports after the final one.
-            if (!Task.WhenAll(t1, t2, t3, t4).Wait(5500))
+            if (!Task.WhenAll(ramTask, diskTask, networkTask, performanceTask).Wait(5500))
             {
                 report("Some tasks take longer than usual; waiting for them to finish...", null, null);
-                Task.WhenAll(t1, t2, t3, t4).Wait();
+                Task.WhenAll(ramTask, diskTask, networkTask, performanceTask).Wait();
             }
             double endFree = SystemDriveFreeGiB();
             res.AfterRamPercent = Readings.MemoryPercent();

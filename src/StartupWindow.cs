@@ -34,9 +34,9 @@ namespace PcMaintenance
             Text = "PC Maintenance - Startup Manager";
             // The DPI value is passed to Palette.ScaleForDpi with every design-time pixel size, so
             // the layout keeps its proportions on scaled displays.
-            int d = SettingsWindow.DpiOf(this);
-            ClientSize = new Size(Palette.ScaleForDpi(980, d), Palette.ScaleForDpi(600, d));
-            MinimumSize = new Size(Palette.ScaleForDpi(760, d), Palette.ScaleForDpi(440, d));
+            int dpi = SettingsWindow.DpiOf(this);
+            ClientSize = new Size(Palette.ScaleForDpi(980, dpi), Palette.ScaleForDpi(600, dpi));
+            MinimumSize = new Size(Palette.ScaleForDpi(760, dpi), Palette.ScaleForDpi(440, dpi));
             StartPosition = FormStartPosition.CenterParent;
             Font = new Font("Segoe UI", 10F);
             BackColor = Dashboard.Canvas;
@@ -46,13 +46,13 @@ namespace PcMaintenance
                 Dock = DockStyle.Fill,
                 RowCount = 4,
                 ColumnCount = 1,
-                Padding = new Padding(Palette.ScaleForDpi(16, d))
+                Padding = new Padding(Palette.ScaleForDpi(16, dpi))
             };
             // Fixed-height rows hold the heading, the buttons and the status line, and the grid's
             // Percent row takes all the remaining height.
-            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, Palette.ScaleForDpi(40, d)));
-            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, Palette.ScaleForDpi(44, d)));
-            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, Palette.ScaleForDpi(30, d)));
+            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, Palette.ScaleForDpi(40, dpi)));
+            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, Palette.ScaleForDpi(44, dpi)));
+            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, Palette.ScaleForDpi(30, dpi)));
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
 
             var heading = new Label {

@@ -398,9 +398,9 @@ namespace PcMaintenance {
                 // The signature is checked after the zone stream is written, so a rejected file is
                 // deleted along with its stream.
                 UpdateCore.SignatureStatus status = Authenticode.Check(path, out subject);
-                string problem2 = UpdateCore.SignatureProblem(status, subject, Signer);
-                if (problem2 != null) {
-                    throw new UpdateException(UpdateCore.UpdateFailure.Signature, problem2);
+                string signatureProblem = UpdateCore.SignatureProblem(status, subject, Signer);
+                if (signatureProblem != null) {
+                    throw new UpdateException(UpdateCore.UpdateFailure.Signature, signatureProblem);
                 }
                 signatureLabel = UpdateCore.SignatureLabel(status, subject);
                 return path;
