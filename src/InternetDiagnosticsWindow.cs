@@ -35,9 +35,6 @@ namespace PcMaintenance
         /// timeout of its own.
         /// </summary>
         private const int ProbeTimeoutMs = 8000;
-        // The numeric value of SecurityProtocolType.Tls12, kept as a constant so the code
-        // does not depend on the member name.
-        private const int SecureProtocols = 3072;
 
         private readonly DataGridView adapterGrid;
         private readonly DataGridView findingGrid;
@@ -309,7 +306,7 @@ namespace PcMaintenance
                 // The OR adds the protocol to whatever the process already allows rather than
                 // replacing it. ServicePointManager is process-wide, so later requests from this
                 // program see it too.
-                ServicePointManager.SecurityProtocol |= (SecurityProtocolType)SecureProtocols;
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                 var request = (HttpWebRequest)WebRequest.Create("https://" + ProbeHost + "/");
                 request.Method = "HEAD";
                 request.Timeout = ProbeTimeoutMs;
