@@ -243,7 +243,7 @@ namespace PcMaintenance {
         /// do not change it.
         /// </summary>
         private AutoCheckSettings ReadForm() {
-            var settings = new AutoCheckSettings {
+            return new AutoCheckSettings {
                 Enabled = enabled.Checked,
                 Frequency = frequency.SelectedIndex == 1 ? "Daily" : "Weekly",
                 Day = AutoCheckSettings.Days[Math.Max(0, day.SelectedIndex)],
@@ -252,7 +252,6 @@ namespace PcMaintenance {
                 CheckJunk = junk.Checked,
                 DuplicateFolders = folders.Items.Cast<string>().ToList()
             };
-            return settings;
         }
 
         /// <summary>
