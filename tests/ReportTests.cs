@@ -105,9 +105,9 @@ namespace PcMaintenance.Tests
             Assert.Contains("/FontFile2 8 0 R", text);
             Assert.Contains("/ToUnicode 9 0 R", text);
             Assert.Contains("( \\(Drive space\\)) Tj", text);
-            ushort ka = shaper.Glyph('ड');
-            Assert.Contains("<" + ka.ToString("X4") + "> <0921>", text);
-            Assert.Contains("<" + ka.ToString("X4") + "> Tj", text);
+            ushort ddaGlyph = shaper.Glyph('ड');
+            Assert.Contains("<" + ddaGlyph.ToString("X4") + "> <0921>", text);
+            Assert.Contains("<" + ddaGlyph.ToString("X4") + "> Tj", text);
             Assert.Contains("/ActualText <FEFF0921094D0930093E090709350020>", text);
         }
 
@@ -159,16 +159,16 @@ namespace PcMaintenance.Tests
                         Assert.DoesNotContain(user + "-photos", preview);
                         Assert.Contains("Not run in this session.", preview);
                         Assert.DoesNotContain("Could not be read", preview);
-                        string html = Path.Combine(folder, "r.html");
-                        Assert.Equal("Saved: " + html, window.Save("html", html));
-                        Assert.Contains("<user>-photos".Replace("<", "&lt;").Replace(">", "&gt;"), File.ReadAllText(html));
+                        string htmlPath = Path.Combine(folder, "r.html");
+                        Assert.Equal("Saved: " + htmlPath, window.Save("html", htmlPath));
+                        Assert.Contains("<user>-photos".Replace("<", "&lt;").Replace(">", "&gt;"), File.ReadAllText(htmlPath));
                         Assert.Equal("Saved: " + Path.Combine(folder, "r.csv"), window.Save("csv", Path.Combine(folder, "r.csv")));
                         // Under Mono the Hindi PDF stops at GDI/Uniscribe, and says so; English needs neither.
-                        string pdf = window.Save("pdf", Path.Combine(folder, "r.pdf"));
+                        string pdfStatus = window.Save("pdf", Path.Combine(folder, "r.pdf"));
                         if (language == "English")
-                            Assert.Equal("Saved: " + Path.Combine(folder, "r.pdf"), pdf);
+                            Assert.Equal("Saved: " + Path.Combine(folder, "r.pdf"), pdfStatus);
                         else
-                            Assert.True(pdf.StartsWith("Saved: ") || (pdf.StartsWith("PDF could not be created: ") && pdf.EndsWith(" Save as HTML instead.")), pdf);
+                            Assert.True(pdfStatus.StartsWith("Saved: ") || (pdfStatus.StartsWith("PDF could not be created: ") && pdfStatus.EndsWith(" Save as HTML instead.")), pdfStatus);
                     }
                 });
             }
@@ -181,10 +181,10 @@ namespace PcMaintenance.Tests
         [Fact]
         public void UpdateCheckFindsTheStandInsNewerVersion()
         {
-            string script = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(script, "stubs", "update-server.py")))
-                script = Path.GetDirectoryName(script);
-            var start = new ProcessStartInfo("python3", "\"" + Path.Combine(script, "stubs", "update-server.py") + "\" --port 0 --version 2.3.4 --folder \"" + Scratch.NewFolder() + "\"")
+            string repoRoot = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(repoRoot, "stubs", "update-server.py")))
+                repoRoot = Path.GetDirectoryName(repoRoot);
+            var start = new ProcessStartInfo("python3", "\"" + Path.Combine(repoRoot, "stubs", "update-server.py") + "\" --port 0 --version 2.3.4 --folder \"" + Scratch.NewFolder() + "\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
