@@ -64,6 +64,15 @@ namespace PcMaintenance
         }
 
         /// <summary>
+        /// The NET card: the latency and whether the DNS flush worked, or the flush alone when the
+        /// ping failed.
+        /// </summary>
+        internal static string NetCardText(MasterOptimizeResult res)
+        {
+            return res.LatencyMs >= 0 ? (res.LatencyMs + (res.DnsFlushed ? " ms (DNS OK)" : " ms (DNS not flushed)")) : (res.DnsFlushed ? "DNS Flushed" : "DNS not flushed");
+        }
+
+        /// <summary>
         /// Sends one ping with a 2000 ms timeout and returns the round trip in ms. Any non-success
         /// status or exception gives -1, which the scorer and the NET card both read as offline.
         /// </summary>
@@ -140,7 +149,7 @@ namespace PcMaintenance
                 res.DnsFlushed = dns.IndexOf("cleared", StringComparison.OrdinalIgnoreCase) >= 0;
                 string pingHost = OptimizationEngine.PingTarget("1.1.1.1");
                 res.LatencyMs = MasterOptimizeRunner.QuickPingMs(pingHost);
-                report("Network: " + dns + " Latency to " + pingHost + ": " + (res.LatencyMs >= 0 ? (res.LatencyMs + " ms") : "Offline/Timeout") + ".", "NET", res.LatencyMs >= 0 ? (res.LatencyMs.ToString() + (res.DnsFlushed ? " ms (DNS OK)" : " ms (DNS not flushed)")) : (res.DnsFlushed ? "DNS Flushed" : "DNS not flushed"));
+                report("Network: " + dns + " Latency to " + pingHost + ": " + (res.LatencyMs >= 0 ? (res.LatencyMs + " ms") : "Offline/Timeout") + ".", "NET", NetCardText(res));
             });
 
             Task performanceTask = Task.Run(delegate
@@ -156,10 +165,11 @@ namespace PcMaintenance
             // Blocks until all four tasks finish. A task still running after 5500 ms is reported as
             // such and waited for, so the after-readings, the summary and the history line below
             // count every result and no task reports after the final one.
-            if (!Task.WhenAll(ramTask, diskTask, networkTask, performanceTask).Wait(5500))
+            Task all = Task.WhenAll(ramTask, diskTask, networkTask, performanceTask);
+            if (!all.Wait(5500))
             {
                 report("Some tasks take longer than usual; waiting for them to finish...", null, null);
-                Task.WhenAll(ramTask, diskTask, networkTask, performanceTask).Wait();
+                all.Wait();
             }
             double endFree = SystemDriveFreeGiB();
             res.AfterRamPercent = Readings.MemoryPercent();
@@ -317,7 +327,7 @@ namespace PcMaintenance
                 // Dashboard cards are already updated via Progress; ensure final visuals are complete
                 ramCardVal.Text = Readings.FormatBytes(res.RamFreedBytes) + " (" + res.BeforeRamPercent.ToString("N0") + "%->" + res.AfterRamPercent.ToString("N0") + "%)";
                 diskCardVal.Text = Readings.FormatBytes(res.DiskFreedBytes) + " (" + res.JunkFilesRemoved.ToString("N0") + " files)";
-                netCardVal.Text = res.LatencyMs >= 0 ? (res.LatencyMs + (res.DnsFlushed ? " ms (DNS OK)" : " ms (DNS not flushed)")) : (res.DnsFlushed ? "DNS Flushed" : "DNS not flushed");
+                netCardVal.Text = MasterOptimizeRunner.NetCardText(res);
                 scoreCardVal.Text = res.ScoreBefore + " -> " + res.ScoreAfter + "/100";
                 statusLabel.Text = "Optimization complete in " + res.ElapsedSeconds.ToString("N1") + "s.";
             }
