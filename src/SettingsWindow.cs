@@ -17,9 +17,9 @@ namespace PcMaintenance {
 internal sealed class SettingsWindow : Form {
     /// <summary>
     /// A private copy of the caller's settings, so Cancel leaves the caller's object unchanged;
-    /// Result returns this same instance.
+    /// Restore defaults replaces it with the defaults, and Result returns it.
     /// </summary>
-    readonly AppSettings working;
+    AppSettings working;
     readonly string settingsPath;
     readonly ComboBox language = new ComboBox();
     readonly ComboBox theme = new ComboBox();
@@ -85,15 +85,9 @@ internal sealed class SettingsWindow : Form {
         save.Click += SaveClicked;
         var cancel = new Button { Text = "Cancel", AutoSize = true, DialogResult = DialogResult.Cancel };
         var reset = new Button { Text = "Restore defaults", AutoSize = true };
-        // The controls take the defaults, and so do the settings they do not show in working;
-        // the settings file stays as it is until Save.
-        reset.Click += (sender, e) => {
-            var defaults = AppSettings.Defaults();
-            LoadControls(defaults);
-            working.ScanExclusions = defaults.ScanExclusions; working.AutoHealRamThresholdPercent = defaults.AutoHealRamThresholdPercent;
-            working.UpdateCheckOnStartup = defaults.UpdateCheckOnStartup; working.ExternalAssistantEnabled = defaults.ExternalAssistantEnabled;
-            status.Text = "Defaults loaded. Press Save to apply them.";
-        };
+        // The private copy becomes the defaults, the settings the window does not show included,
+        // and the controls show them; the settings file stays as it is until Save.
+        reset.Click += (sender, e) => { working = AppSettings.Defaults(); LoadControls(working); status.Text = "Defaults loaded. Press Save to apply them."; };
         // In the RightToLeft flow, Save lands rightmost, then Cancel, then Restore defaults.
         buttons.Controls.Add(save); buttons.Controls.Add(cancel); buttons.Controls.Add(reset);
         grid.Controls.Add(buttons, 0, 9); grid.SetColumnSpan(buttons, 2);
