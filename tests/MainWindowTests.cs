@@ -31,9 +31,7 @@ namespace PcMaintenance.Tests
                         dashboard.Show();
                         Label memory = Field<Label>(dashboard, "memory");
                         DataGridView drives = Field<DataGridView>(dashboard, "drives");
-                        DateTime until = DateTime.UtcNow.AddSeconds(20);
-                        while (DateTime.UtcNow < until && (drives.Rows.Count == 0 || !memory.Text.Contains(" GB (")))
-                            Application.DoEvents();
+                        Scratch.PumpUntil(() => drives.Rows.Count > 0 && memory.Text.Contains(" GB ("), 20);
                         Assert.Matches(@"^\d+\.\d of \d+\.\d GB \(\d+\.\d%\)$", memory.Text);
                         Assert.Contains(DriveInfo.GetDrives().First(d => d.IsReady).Name, drives.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[0].Value));
                         Assert.Contains(" logical processors", Field<Label>(dashboard, "systemLine").Text);
@@ -42,12 +40,6 @@ namespace PcMaintenance.Tests
                 });
             }
             finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldData); }
-        }
-
-        private static void PumpUntil(Func<bool> done)
-        {
-            DateTime until = DateTime.UtcNow.AddSeconds(30);
-            while (DateTime.UtcNow < until && !done()) Application.DoEvents();
         }
 
         [Fact]
@@ -59,7 +51,7 @@ namespace PcMaintenance.Tests
                 {
                     window.Show();
                     Label status = Field<Label>(window, "status");
-                    PumpUntil(() => !status.Text.StartsWith("Measuring"));
+                    Scratch.PumpUntil(() => !status.Text.StartsWith("Measuring"), 30);
                     DataGridView grid = Field<DataGridView>(window, "grid");
                     Assert.StartsWith("Checked ", status.Text);
                     Assert.Equal(new[] { "CPU", "Memory", "Disk response", "Disk queue", "System drive free space", "Startup items", "Disk SMART" },
@@ -92,7 +84,7 @@ namespace PcMaintenance.Tests
                         Func<System.Threading.Tasks.Task> scan = () => (System.Threading.Tasks.Task)typeof(DiskAnalyzerWindow)
                             .GetMethod("StartScanAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, null);
                         System.Threading.Tasks.Task running = scan();
-                        PumpUntil(() => running.IsCompleted);
+                        Scratch.PumpUntil(() => running.IsCompleted, 30);
                         Func<string, string[][]> rows = name => Field<DataGridView>(window, name).Rows.Cast<DataGridViewRow>()
                             .Select(r => r.Cells.Cast<DataGridViewCell>().Select(c => (string)c.Value).ToArray()).ToArray();
                         string[][] folders = rows("folders");

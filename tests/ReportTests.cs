@@ -141,12 +141,7 @@ namespace PcMaintenance.Tests
                     {
                         Dashboard.Translate(window, language);
                         window.Show();
-                        var watch = Stopwatch.StartNew();
-                        while (window.Preview.Text.Length == 0 && watch.Elapsed.TotalSeconds < 60)
-                        {
-                            Application.DoEvents();
-                            Thread.Sleep(20);
-                        }
+                        Scratch.PumpUntil(() => window.Preview.Text.Length > 0, 60);
                         string preview = window.Preview.Text;
                         int a = preview.IndexOf(first, StringComparison.Ordinal), b = preview.IndexOf(second, StringComparison.Ordinal);
                         Assert.True(a > 0 && b > a && preview.IndexOf(last, StringComparison.Ordinal) > b, preview);

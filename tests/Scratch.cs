@@ -10,6 +10,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -48,6 +49,13 @@ namespace PcMaintenance.Tests
                 done.Wait();
             }
             if (failure != null) failure.Throw();
+        }
+
+        /// <summary>Pumps the window thread's messages until done() holds or the seconds pass.</summary>
+        internal static void PumpUntil(Func<bool> done, int seconds)
+        {
+            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < until && !done()) Application.DoEvents();
         }
     }
 }
